@@ -12,9 +12,6 @@ using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Factory.ComputingPower;
 using Mafi.Core.Population;
 using Mafi.Core.Maintenance;
-using Mafi.Unity.Input;
-using Mafi.Unity.UserInterface;
-using Mafi.Collections.ImmutableCollections;
 using Mafi.Core.Blueprints;
 
 

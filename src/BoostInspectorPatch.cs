@@ -5,7 +5,6 @@ using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
-using Mafi.Unity.Input;
 using Mafi.Unity.Ui;
 using Mafi.Unity.Ui.Library;
 using Mafi.Unity.UiStatic;

@@ -9,6 +9,7 @@ using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Label = Mafi.Unity.UiToolkit.Library.Label;
 
 namespace BoostPP {
     /// <summary>
@@ -49,7 +50,7 @@ namespace BoostPP {
         /// </summary>
         private readonly HashSet<int>                                         _dirtyFields      = [];
         private readonly List<(string key, Row row, int entryIdx)>            _settingsRows        = [];
-        private readonly Dictionary<string, (int entryIdx, Row row, Label pctLabel)>  _cachedSettings  = [];
+        private readonly Dictionary<string, (int pct, Row row, Label pctLbl)>  _cachedSettings  = [];
 
         // ---------------- ctor ----------------
         public BoostOverviewWindow(BoostHudManager hudManager, EntitiesManager entitiesManager)

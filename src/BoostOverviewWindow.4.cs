@@ -4,7 +4,6 @@ using Mafi.Localization;
 using Mafi.Unity;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
-using Mafi.Unity.UserInterface;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Color = Mafi.Unity.UiToolkit.Library.Color;

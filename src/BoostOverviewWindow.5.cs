@@ -8,7 +8,6 @@ using Mafi.Core.Factory.Machines;
 using Mafi.Core.Maintenance;
 using Mafi.Core.Prototypes;
 using Mafi.Unity;
-using Mafi.Unity.Input;
 using Mafi.Unity.UiToolkit;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;

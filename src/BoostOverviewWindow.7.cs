@@ -4,26 +4,19 @@ using System.Linq;
 using Mafi;
 using Mafi.Collections;
 using Mafi.Core;
-using Mafi.Core.AppBuild;
-using Mafi.Core.Building.UpgradeDirections;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Sorters;
 using Mafi.Core.Factory.Transports;
-using Mafi.Core.Game;
-using Mafi.Core.GameLoop;
 using Mafi.Core.Prototypes;
 using Mafi.Localization;
-using Mafi.Unity.AssetIcons;
 using Mafi.Unity.InputControl;
-using Mafi.Unity.StaticEntities;
 using Mafi.Unity.UiToolkit.Component;
 using Mafi.Unity.UiToolkit.Library;
-using Mafi.Unity.UiToolkit.Style;
-using Mafi.Unity.UiToolkit.Style.Style;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Label = Mafi.Unity.UiToolkit.Library.Label;
 
 namespace BoostPP {
 
@@ -292,43 +285,43 @@ namespace BoostPP {
 			Label commentLabel = new Label(Loc("Comment"));
 			commentLabel.Color(COLOR_NAME);
 			commentLabel.FontSize(13);
-			ApplyMemberColumnLabel(commentLabel, isColCenter: false);
+			ApplyMemberColumnLabel(commentLabel, center: false);
 			Row commentCell = MakeMemberTableCell(MEM_COL_COMMENT);
 			commentCell.Add(commentLabel);
 
 			Label typeLabel2 = new Label(Loc("Type"));
 			typeLabel2.Color(COLOR_NAME);
 			typeLabel2.FontSize(13);
-			ApplyMemberColumnLabel(typeLabel2, isColCenter: true);
-			Row typeCell = MakeMemberTableCell(MEM_COL_TYPE, isColCenter: true);
+			ApplyMemberColumnLabel(typeLabel2, center: true);
+			Row typeCell = MakeMemberTableCell(MEM_COL_TYPE, gapBefore: true);
 			typeCell.Add(typeLabel2);
 
 			Label speedLabel = new Label(Loc("Speed"));
 			speedLabel.Color(COLOR_NAME);
 			speedLabel.FontSize(13);
-			ApplyMemberColumnLabel(speedLabel, isColCenter: true);
-			Row speedCell = MakeMemberTableCell(MEM_COL_SPEED, isColCenter: true);
+			ApplyMemberColumnLabel(speedLabel, center: true);
+			Row speedCell = MakeMemberTableCell(MEM_COL_SPEED, gapBefore: true);
 			speedCell.Add(speedLabel);
 
 			Label camLabel = new Label(Loc("Camera"));
 			camLabel.Color(COLOR_NAME);
 			camLabel.FontSize(13);
-			ApplyMemberColumnLabel(camLabel, isColCenter: true);
-			Row camCell = MakeMemberTableCell(MEM_COL_BTN, isColCenter: true);
+			ApplyMemberColumnLabel(camLabel, center: true);
+			Row camCell = MakeMemberTableCell(MEM_COL_BTN, gapBefore: true);
 			camCell.Add(camLabel);
 
 			Label renameLabel = new Label(Loc("Rename"));
 			renameLabel.Color(COLOR_NAME);
 			renameLabel.FontSize(13);
-			ApplyMemberColumnLabel(renameLabel, isColCenter: true);
-			Row renCell = MakeMemberTableCell(MEM_COL_BTN, isColCenter: true);
+			ApplyMemberColumnLabel(renameLabel, center: true);
+			Row renCell = MakeMemberTableCell(MEM_COL_BTN, gapBefore: true);
 			renCell.Add(renameLabel);
 
 			Label removeLabel = new Label(Loc("Remove boost"));
 			removeLabel.Color(COLOR_NAME);
 			removeLabel.FontSize(13);
-			ApplyMemberColumnLabel(removeLabel, isColCenter: true);
-			Row removeCell = MakeMemberTableCell(MEM_COL_BTN, isColCenter: true);
+			ApplyMemberColumnLabel(removeLabel, center: true);
+			Row removeCell = MakeMemberTableCell(MEM_COL_BTN, gapBefore: true);
 			removeCell.Add(removeLabel);
 
 			// Cells are added in the same column order that the MEM_COL_* widths set for the
@@ -356,7 +349,7 @@ namespace BoostPP {
 			// A null group marks these rows as ungrouped members. memIdx gives each row its
 			// position in sorted order.
 			foreach (int memberId in GetSortedMemberIds(ungroupedIds)) {
-				AddMemberRow(body, groupOrNull: null, memberId, memIdx++);
+				AddMemberRow(body, g: null, memberId, memIdx++);
 			}
 			// This is scheduled rather than called directly, so the width sync runs after the new
 			// rows are added.

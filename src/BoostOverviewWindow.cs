@@ -1,13 +1,12 @@
 using Mafi;
 using Mafi.Core;
 using Mafi.Core.Entities;
-using Mafi.Core.Game;
-using Mafi.Core.Ui.Data;
 using Mafi.Localization;
 using Mafi.Unity;
 using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Label = Mafi.Unity.UiToolkit.Library.Label;
 
 namespace BoostPP {
     // ReSharper disable once InconsistentNaming

@@ -9,7 +9,6 @@ using Mafi.Core.Entities;
 using HarmonyLib;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
-using Mafi.Core.Game;
 using Mafi.Core.Mods;
 using Mafi.Core.Prototypes;
 using Mafi.Core.SaveGame;
@@ -51,6 +50,7 @@ public sealed class BoostPPMod : IMod, IDisposable
     public static int WasteEnergyScaling { get; private set; } = 330;
     public static int WasteMaintenanceScaling { get; private set; } = 300;
     public static string ModDir { get; private set; } = string.Empty;
+    public static bool DebugMode { get; private set; } = false;
 
     private static HarmonyLib.Harmony? m_harmony;
     private static bool s_patchesApplied;
@@ -243,6 +243,9 @@ public sealed class BoostPPMod : IMod, IDisposable
         workerScaling = WorkerScaling; energyScaling = EnergyScaling; maintenanceScaling = MaintenanceScaling;
     }
 
+    private static EntitiesManager? s_removalSource;
+    private static void OnEntityRemoved(IEntity entity) => BoostManager.RemoveEntity(entity.Id);
+
     public void Initialize(DependencyResolver resolver, bool gameWasLoaded)
     {
         // Save names are handed to every store before any load call below, so data is read from
@@ -256,6 +259,10 @@ public sealed class BoostPPMod : IMod, IDisposable
         BoostGroupStore.SetSaveName(saveManager.GameName);
         resolver.Resolve<BoostHudManager>().LateInitInspector(resolver);
         BoostManager.Initialize(resolver);
+        // A deleted entity's boost and counters go at once; a previous load's handler is dropped first.
+        if (s_removalSource != null) s_removalSource.EntityRemoved -= OnEntityRemoved;
+        s_removalSource = resolver.Resolve<EntitiesManager>();
+        s_removalSource.EntityRemoved += OnEntityRemoved;
         BoostCostPatch.Apply(m_harmony!);
         // A failed resolve is swallowed and leaves the previous value in place. Picking and
         // highlighting then simply have nothing to work with.
