@@ -2,6 +2,12 @@ using System;
 using System.IO;
 using System.Runtime.CompilerServices;
 using BoostPP.Example;
+using Mafi;
+using Mafi.Core.Entities;
+using Mafi.Core.Entities.Static;
+using Mafi.Unity;
+using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,4 +48,63 @@ public abstract class HostTest : IDisposable
     }
 
     public void Dispose() => Host.Unload();
+
+    protected VisualElement Ui => Host.UiRoot.RootElement;
+
+    /// <summary>The first shown element under root whose text is the given one, or null.</summary>
+    protected static VisualElement? Find(VisualElement root, string text)
+    {
+        if (root.resolvedStyle.display == DisplayStyle.None) return null;
+        if ((root is TextField f ? f.value : (root as TextElement)?.text) == text) return root;
+        foreach (VisualElement child in root.Children())
+            if (Find(child, text) is VisualElement found) return found;
+        return null;
+    }
+
+    protected VisualElement FindUi(string text) => Find(Ui, text) ?? throw new Xunit.Sdk.XunitException($"No '{text}' in:\n{UiDump.Dump(Ui)}");
+
+    /// <summary>Moves the mouse to a point in UI coordinates (top-left origin).</summary>
+    protected static void MoveMouse(Vector2 uiPoint) => Input.SetMousePosition(new Vector2(uiPoint.x, Screen.height - uiPoint.y));
+
+    /// <summary>Presses and releases the left mouse button where the mouse is, a frame each.</summary>
+    protected void ClickMouse()
+    {
+        Input.SetMouseButton(0, true);
+        Host.Frame();
+        Input.SetMouseButton(0, false);
+        Host.Frame();
+    }
+
+    /// <summary>Clicks the middle of a laid-out element.</summary>
+    protected void Click(VisualElement element)
+    {
+        Host.Frame();
+        MoveMouse(element.worldBound.center);
+        ClickMouse();
+    }
+
+    protected void Click(string text) => Click(FindUi(text));
+
+    /// <summary>Clicks an entity in the world: the mouse goes to where the camera shows its centre tile.</summary>
+    protected void ClickEntity(IEntity entity)
+    {
+        Tile3i tile = ((IStaticEntity)entity).CenterTile;
+        Vector3 screen = Camera.main.WorldToScreenPoint(new Vector3(tile.X * 2f, tile.Z * 2f, tile.Y * 2f));
+        Input.SetMousePosition(new Vector2(screen.x, screen.y));
+        ClickMouse();
+    }
+
+    protected void PressKey(KeyCode key)
+    {
+        Input.SetKey(key, true);
+        Host.Frame();
+        Input.SetKey(key, false);
+        Host.Frame();
+    }
+
+    protected void TypeText(string text)
+    {
+        Input.TypeText(text);
+        Host.Frame();
+    }
 }
