@@ -91,7 +91,7 @@ namespace Mafi.Unity.UiToolkit.Library
         /// <summary>Raises OnCloseStart, then takes the window off the screen. Does nothing when it isn't open.</summary>
         public void Close()
         {
-            if (RootElement.parent == null) return;
+            if (!IsOpen) return;
             OnCloseStart?.Invoke(this);
             RootElement.parent?.Remove(RootElement);
         }
