@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BoostPP.Example;
 using Xunit;
 
@@ -6,20 +9,115 @@ namespace BoostPP.Tests;
 
 public class LoadingTests
 {
+    private static readonly Dictionary<string, Func<int>> Settings = new()
+    {
+        ["maxBoostPercent"] = () => BoostPPMod.MaxBoostPercent, ["workerScaling"] = () => BoostPPMod.WorkerScaling,
+        ["energyScaling"] = () => BoostPPMod.EnergyScaling, ["maintenanceScaling"] = () => BoostPPMod.MaintenanceScaling,
+        ["transportEnergyScaling"] = () => BoostPPMod.TransportEnergyScaling, ["computingScaling"] = () => BoostPPMod.ComputingScaling,
+        ["officeMaxBoostPercent"] = () => BoostPPMod.OfficeMaxBoostPercent, ["officeComputingScaling"] = () => BoostPPMod.OfficeComputingScaling,
+        ["officeWorkerScaling"] = () => BoostPPMod.OfficeWorkerScaling, ["officeEnergyScaling"] = () => BoostPPMod.OfficeEnergyScaling,
+        ["officeMaintenanceScaling"] = () => BoostPPMod.OfficeMaintenanceScaling, ["officeFocusScaling"] = () => BoostPPMod.OfficeFocusScaling,
+        ["oreSorterMaxBoostPercent"] = () => BoostPPMod.OreSorterMaxBoostPercent, ["oreSorterWorkerScaling"] = () => BoostPPMod.OreSorterWorkerScaling,
+        ["oreSorterEnergyScaling"] = () => BoostPPMod.OreSorterEnergyScaling, ["oreSorterMaintenanceScaling"] = () => BoostPPMod.OreSorterMaintenanceScaling,
+        ["oreSorterCapacityMultiplierT1"] = () => BoostPPMod.OreSorterCapacityMultiplierT1, ["oreSorterCapacityMultiplierT2"] = () => BoostPPMod.OreSorterCapacityMultiplierT2,
+        ["oreSorterSortingSpeedBonus"] = () => BoostPPMod.OreSorterSortingSpeedBonus, ["beltInventoryBonus"] = () => BoostPPMod.BeltInventoryBonus,
+        ["wasteMaxBoostPercent"] = () => BoostPPMod.WasteMaxBoostPercent, ["wasteWorkerScaling"] = () => BoostPPMod.WasteWorkerScaling,
+        ["wasteEnergyScaling"] = () => BoostPPMod.WasteEnergyScaling, ["wasteMaintenanceScaling"] = () => BoostPPMod.WasteMaintenanceScaling,
+    };
+
+    private static readonly string[] Unchecked = { "workerScaling", "energyScaling", "maintenanceScaling", "transportEnergyScaling",
+        "officeWorkerScaling", "officeEnergyScaling", "officeMaintenanceScaling", "oreSorterWorkerScaling", "oreSorterEnergyScaling",
+        "oreSorterMaintenanceScaling", "wasteWorkerScaling", "wasteEnergyScaling", "wasteMaintenanceScaling" };
+
+    /// <summary>Loads the mod once with a config of every key at its default but the given ones.</summary>
+    private static void Load(params (string Key, int? Value)[] values)
+    {
+        string modDir = TestSupport.NewModDir();
+        TestConfig.Write(modDir, values);
+        GameHost.Load(modDir, "Loading").Unload();
+    }
+
+    private static int Default(string key) => TestConfig.Keys.First(k => k.Key == key).Default;
+
+    /// <summary>Every setting holds its default but the given ones.</summary>
+    private static void AssertSettings(params (string Key, int Value)[] changed)
+    {
+        foreach (var (key, get) in Settings)
+        {
+            int expected = changed.Any(c => c.Key == key) ? changed.First(c => c.Key == key).Value : Default(key);
+            Assert.True(expected == get(), $"{key}: expected {expected}, got {get()}");
+        }
+    }
+
     [Fact]
     public void ConfigIsCreatedWhenMissingAndKeptWhenPresent()
     {
+        Load();
         string modDir = TestSupport.NewModDir();
         var host = GameHost.Load(modDir, "Loading");
         string config = Path.Combine(modDir, "config.json");
         Assert.Contains("\"maxBoostPercent\"", File.ReadAllText(config));
-        Assert.Equal(260, BoostPPMod.MaxBoostPercent);
+        AssertSettings();
         host.Unload();
 
         File.WriteAllText(config, "{ \"maxBoostPercent\": { \"default\": 400, \"is_integer\": true, \"min\": 100, \"max\": 1000 } }");
         host = GameHost.Load(modDir, "Loading");
         Assert.Contains("400", File.ReadAllText(config));
-        Assert.Equal(400, BoostPPMod.MaxBoostPercent);
+        AssertSettings(("maxBoostPercent", 400));
         host.Unload();
+
+        var values = new (string, int)[] { ("maxBoostPercent", 500), ("workerScaling", 150), ("officeFocusScaling", 0),
+            ("oreSorterCapacityMultiplierT1", 300), ("beltInventoryBonus", 40), ("wasteMaintenanceScaling", 90) };
+        Load(values.Select(v => (v.Item1, (int?)v.Item2)).ToArray());
+        AssertSettings(values);
+    }
+
+    [Fact]
+    public void RangeCheckedKeysKeepTheirDefaultOutOfRangeWhileUncheckedKeysAreTakenAsGiven()
+    {
+        Load();
+        var taken = Unchecked.Select((k, i) => (k, i % 2 == 0 ? 0 : -50)).ToArray();
+        Load(taken.Select(t => (t.k, (int?)t.Item2)).Concat(new (string, int?)[] {
+            ("maxBoostPercent", 99), ("computingScaling", 0), ("officeMaxBoostPercent", 99), ("officeComputingScaling", 0),
+            ("officeFocusScaling", -1), ("oreSorterMaxBoostPercent", 99), ("oreSorterCapacityMultiplier", 99),
+            ("oreSorterCapacityMultiplierT1", 99), ("oreSorterCapacityMultiplierT2", 99), ("oreSorterSortingSpeedBonus", 49),
+            ("beltInventoryBonus", -1), ("wasteMaxBoostPercent", 99) }).ToArray());
+        AssertSettings(taken);
+
+        Load(("maxBoostPercent", 1001), ("officeMaxBoostPercent", 1001), ("oreSorterMaxBoostPercent", 1001),
+            ("oreSorterCapacityMultiplier", 501), ("oreSorterCapacityMultiplierT1", 501), ("oreSorterCapacityMultiplierT2", 501),
+            ("oreSorterSortingSpeedBonus", 501), ("beltInventoryBonus", 101), ("wasteMaxBoostPercent", 1001));
+        AssertSettings();
+    }
+
+    [Fact]
+    public void RangeBoundsAreTakenAndTheSingleCapacityKeySetsT2WhenT2IsOutOfRange()
+    {
+        Load(("maxBoostPercent", 1000), ("computingScaling", 5000), ("officeMaxBoostPercent", 1000), ("officeComputingScaling", 5000),
+            ("officeFocusScaling", 5000), ("oreSorterMaxBoostPercent", 1000), ("oreSorterCapacityMultiplier", 200),
+            ("oreSorterCapacityMultiplierT1", 500), ("oreSorterCapacityMultiplierT2", 500), ("oreSorterSortingSpeedBonus", 500),
+            ("beltInventoryBonus", 0), ("wasteMaxBoostPercent", 1000));
+        AssertSettings(("maxBoostPercent", 1000), ("computingScaling", 5000), ("officeMaxBoostPercent", 1000),
+            ("officeComputingScaling", 5000), ("officeFocusScaling", 5000), ("oreSorterMaxBoostPercent", 1000),
+            ("oreSorterCapacityMultiplierT1", 500), ("oreSorterCapacityMultiplierT2", 500), ("oreSorterSortingSpeedBonus", 500),
+            ("beltInventoryBonus", 0), ("wasteMaxBoostPercent", 1000));
+
+        // Each lower bound differs from the value just loaded, so a refused bound would show.
+        Load(("maxBoostPercent", 100), ("computingScaling", 1), ("officeMaxBoostPercent", 100), ("officeComputingScaling", 1),
+            ("officeFocusScaling", 0), ("oreSorterMaxBoostPercent", 100), ("oreSorterCapacityMultiplier", 300),
+            ("oreSorterCapacityMultiplierT2", 99), ("wasteMaxBoostPercent", 100));
+        AssertSettings(("maxBoostPercent", 100), ("computingScaling", 1), ("officeMaxBoostPercent", 100),
+            ("officeComputingScaling", 1), ("officeFocusScaling", 0), ("oreSorterMaxBoostPercent", 100),
+            ("oreSorterCapacityMultiplierT2", 300), ("wasteMaxBoostPercent", 100));
+    }
+
+    [Fact]
+    public void AMissingKeyStopsTheReadsAndLaterKeysKeepTheirValues()
+    {
+        Load();
+        var raised = TestConfig.Keys.Select(k => (k.Key, k.Key == "beltInventoryBonus" ? 90 : k.Default + 10)).ToArray();
+        int missing = Array.FindIndex(raised, k => k.Key == "officeFocusScaling");
+        Load(raised.Select((k, i) => (k.Key, i == missing ? null : (int?)k.Item2)).ToArray());
+        AssertSettings(raised.Take(missing).ToArray());
     }
 }

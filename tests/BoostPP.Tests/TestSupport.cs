@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using BoostPP.Example;
 using Mafi;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
 using Mafi.Unity;
+using Mafi.Unity.UiToolkit.Component;
+using ButtonIconGlow = Mafi.Unity.UiToolkit.Library.ButtonIconGlow;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -38,7 +41,12 @@ public abstract class HostTest : IDisposable
     protected readonly string SaveName = "Save " + Guid.NewGuid().ToString("N").Substring(0, 8);
     protected GameHost Host;
 
-    protected HostTest() { Host = GameHost.Load(ModDir, SaveName); }
+    protected HostTest()
+    {
+        // The mod's settings are static: every test starts from a config.json of all the defaults.
+        TestConfig.Write(ModDir);
+        Host = GameHost.Load(ModDir, SaveName);
+    }
 
     /// <summary>Leaves the save and loads it again, as the player would.</summary>
     protected void Reload()
@@ -106,5 +114,45 @@ public abstract class HostTest : IDisposable
     {
         Input.TypeText(text);
         Host.Frame();
+    }
+
+    /// <summary>Waits for the mod's deferred HUD button (2.5 s) and clicks it, as the player opens the Boost Manager.</summary>
+    protected void ClickHudButton()
+    {
+        Host.Run(3f);
+        Click(HudButton(Ui) ?? throw new Xunit.Sdk.XunitException("No HUD button in:\n" + UiDump.Dump(Ui)));
+    }
+
+    private static VisualElement? HudButton(VisualElement e) =>
+        UiComponent.OfElement(e) is ButtonIconGlow ? e : e.Children().Select(HudButton).FirstOrDefault(b => b != null);
+}
+
+/// <summary>Writes the mod's config.json with every key BoostPPMod reads (in its read order) at its default;
+/// the given values replace defaults, a null value leaves the key out.</summary>
+internal static class TestConfig
+{
+    public static readonly (string Key, int Default)[] Keys =
+    {
+        ("maxBoostPercent", 260), ("workerScaling", 285), ("energyScaling", 330), ("maintenanceScaling", 300),
+        ("transportEnergyScaling", 385), ("computingScaling", 185), ("officeMaxBoostPercent", 260),
+        ("officeComputingScaling", 80), ("officeWorkerScaling", 220), ("officeEnergyScaling", 260),
+        ("officeMaintenanceScaling", 200), ("officeFocusScaling", 120), ("oreSorterMaxBoostPercent", 260),
+        ("oreSorterWorkerScaling", 285), ("oreSorterEnergyScaling", 330), ("oreSorterMaintenanceScaling", 300),
+        ("oreSorterCapacityMultiplier", 100), ("oreSorterCapacityMultiplierT1", 100), ("oreSorterCapacityMultiplierT2", 100),
+        ("oreSorterSortingSpeedBonus", 50), ("beltInventoryBonus", 100), ("wasteMaxBoostPercent", 260),
+        ("wasteWorkerScaling", 285), ("wasteEnergyScaling", 330), ("wasteMaintenanceScaling", 300),
+    };
+
+    public static void Write(string modDir, params (string Key, int? Value)[] values)
+    {
+        Directory.CreateDirectory(modDir);
+        var entries = new System.Collections.Generic.List<string>();
+        foreach (var (key, def) in Keys)
+        {
+            int? v = def;
+            foreach (var (k, given) in values) if (k == key) v = given;
+            if (v != null) entries.Add($"  \"{key}\": {{ \"default\": {v}, \"is_integer\": true }}");
+        }
+        File.WriteAllText(Path.Combine(modDir, "config.json"), "{\n" + string.Join(",\n", entries) + "\n}");
     }
 }
