@@ -125,12 +125,14 @@ internal sealed class BoostMultiplierStore
     {
         // Multipliers come from whole percents, so anything within half a percent of 1.0 (or not a
         // usable positive number) means "not boosted".
-        if (!(multiplier > 0f) || float.IsInfinity(multiplier) || Math.Abs(multiplier - 1f) < 0.005f)
+        if (!IsBoost(multiplier))
             Values.Remove(id);
         else
             Values[id] = multiplier;
         Save();
     }
+
+    private static bool IsBoost(float m) => m > 0f && !float.IsInfinity(m) && Math.Abs(m - 1f) >= 0.005f;
 
     public void SetSaveName(string gameName)
     {
@@ -164,7 +166,7 @@ internal sealed class BoostMultiplierStore
                 if (sep > 0
                     && int.TryParse(line.Substring(0, sep), NumberStyles.Integer, CultureInfo.InvariantCulture, out int id)
                     && float.TryParse(line.Substring(sep + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out float m)
-                    && m > 0f && !float.IsInfinity(m))
+                    && IsBoost(m))
                     Values[id] = m;
             }
         }
