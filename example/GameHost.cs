@@ -38,23 +38,21 @@ public sealed class GameHost
     public readonly EntitiesManager Entities = new();
     public readonly List<IEntity> World = new();
     public UiRoot UiRoot { get; private set; } = null!;
-    public HudController Hud { get; private set; } = null!;
     public RootEscapeManager Escape { get; private set; } = null!;
     public InspectorsManager Inspectors { get; private set; } = null!;
     public EntitiesRenderingManager Rendering { get; private set; } = null!;
     public WorkersManager Workers { get; private set; } = null!;
-    public BoostPPMod Mod { get; private set; } = null!;
-    public DependencyResolver Resolver { get; private set; } = null!;
+    private IMod m_mod = null!;
     private int m_frame;
 
     /// <summary>Loads the mod from modDir into a new world for the save saveName.</summary>
-    public static GameHost Load(string modDir, string saveName, bool gameWasLoaded = true)
+    public static GameHost Load(string modDir, string saveName)
     {
         EngineLoop.Reset();
         Directory.CreateDirectory(modDir);
         var host = new GameHost();
         host.BuildWorld();
-        host.Start(modDir, saveName, gameWasLoaded);
+        host.Start(modDir, saveName);
         return host;
     }
 
@@ -76,24 +74,22 @@ public sealed class GameHost
         Place(new MiniZipper(new EntityId(id), Protos.Get<MiniZipperProto>("MiniZipper"), At(id++)));
     }
 
-    private void Start(string modDir, string saveName, bool gameWasLoaded)
+    private void Start(string modDir, string saveName)
     {
         UiRoot = new UiRoot();
-        Hud = new HudController(UiRoot);
         Escape = new RootEscapeManager();
         Inspectors = new InspectorsManager(UiRoot, Escape);
         Rendering = new EntitiesRenderingManager();
         Workers = new WorkersManager(200);
         var builder = new DependencyResolverBuilder();
-        foreach (object service in new object[] { Entities, Hud, UiRoot, Escape, new SaveManager(saveName),
+        foreach (object service in new object[] { Entities, new HudController(UiRoot), UiRoot, Escape, new SaveManager(saveName),
                      new CursorPickingManager(Entities, Inspectors, UiRoot), Rendering, Inspectors, new CameraController(), Workers })
             builder.RegisterInstance(service);
 
-        Mod = new BoostPPMod(new ModManifest(modDir));
-        Mod.RegisterPrototypes(new ProtoRegistrator(Mod, Protos));
-        Mod.RegisterDependencies(builder, Protos, gameWasLoaded);
-        Resolver = builder.BuildResolver();
-        Mod.Initialize(Resolver, gameWasLoaded);
+        m_mod = new BoostPPMod(new ModManifest(modDir));
+        m_mod.RegisterPrototypes(new ProtoRegistrator(m_mod, Protos));
+        m_mod.RegisterDependencies(builder, Protos, gameWasLoaded: true);
+        m_mod.Initialize(builder.BuildResolver(), gameWasLoaded: true);
     }
 
     /// <summary>One frame of the game loop; every sixth frame is also a sim step (10 ticks a second).</summary>
@@ -123,7 +119,7 @@ public sealed class GameHost
     /// <summary>Unloads the mod, as the game does when leaving the save.</summary>
     public void Unload()
     {
-        Mod.Dispose();
+        ((IDisposable)m_mod).Dispose();
         EngineLoop.Reset();
     }
 }

@@ -25,9 +25,9 @@ public static class ModTranslation
     {
         s_texts.Clear();
         IsWideLanguage = false;
-        string language = LocalizationManager.CurrentLanguage ?? "en";
+        string language = LocalizationManager.CurrentLanguage;
         if (language == "en") return;
-        string path = Path.Combine(modDir ?? "", "translations", language + ".txt");
+        string path = Path.Combine(modDir, "translations", language + ".txt");
         if (!File.Exists(path)) return;
         try {
             foreach (string line in File.ReadAllLines(path)) {

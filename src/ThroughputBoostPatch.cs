@@ -55,10 +55,8 @@ public static class ThroughputBoostPatch
     public static void EndBatch() => s_store.EndBatch();
     public static float GetMultiplier(EntityId id) => s_store.Get(id.Value);
 
-    /// <summary>Entities other than sorters, lifts and connectors are ignored.</summary>
     public static void SetMultiplier(IEntity entity, float multiplier)
     {
-        if (!(entity is Sorter || entity is Lift || entity is MiniZipper)) return;
         s_store.Set(entity.Id.Value, multiplier);
         ApplyToEntity(entity);
         BoostInspectorPatch.RefreshAllForEntity(entity.Id);
@@ -68,11 +66,7 @@ public static class ThroughputBoostPatch
     /// <summary>Puts the loaded multipliers onto the live entities (call after LoadSaved).</summary>
     public static void ApplyToLoadedEntities(EntitiesManager entities)
     {
-        if (entities == null) return;
-        foreach (int id in new List<int>(s_store.Values.Keys)) {
-            if (entities.TryGetEntity<IEntity>(new EntityId(id), out IEntity? e) && e != null)
-                ApplyToEntity(e);
-        }
+        foreach (IEntity e in s_store.LiveEntities<IEntity>(entities)) ApplyToEntity(e);
     }
 
     private static void ApplyToEntity(IEntity entity)

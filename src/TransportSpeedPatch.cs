@@ -52,7 +52,6 @@ public static class TransportSpeedPatch
 
     public static void SetMultiplier(Transport transport, float multiplier)
     {
-        if (transport == null) return;
         s_store.Set(transport.Id.Value, multiplier);
         ApplyToTransport(transport);
         BoostInspectorPatch.RefreshAllForEntity(transport.Id);
@@ -63,18 +62,12 @@ public static class TransportSpeedPatch
     public static void LoadSaved()
     {
         s_store.Load();
-        var entities = BoostHudManager.Instance?.EntitiesManager;
-        if (entities == null) return;
-        foreach (int id in new List<int>(s_store.Values.Keys)) {
-            if (entities.TryGetEntity<Transport>(new EntityId(id), out Transport? t) && t != null)
-                ApplyToTransport(t);
-        }
+        foreach (Transport t in s_store.LiveEntities<Transport>(BoostHudManager.Instance.EntitiesManager)) ApplyToTransport(t);
     }
 
     /// <summary>Drops the ids that are no longer transports; writes the file only if one went.</summary>
     public static void CleanupStale(EntitiesManager entities)
     {
-        if (entities == null) return;
         var stale = new List<int>();
         foreach (int id in s_store.Values.Keys) {
             if (!entities.TryGetEntity<Transport>(new EntityId(id), out Transport? _)) stale.Add(id);
@@ -110,7 +103,6 @@ internal sealed class BoostMultiplierStore
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "Captain of Industry", "Mods", "boost-plus-plus", "Saved Settings");
     private readonly string m_fileName;
-    private string m_configDir = BaseConfigDir;
     private string? m_filePath;
     private int m_batchDepth;
     private bool m_saveDue;
@@ -148,7 +140,6 @@ internal sealed class BoostMultiplierStore
                     File.Move(oldFile, newFile);
                 }
             }
-            m_configDir = saveDir;
             m_filePath = Path.Combine(saveDir, m_fileName);
         }
         catch (Exception) { }
@@ -161,7 +152,7 @@ internal sealed class BoostMultiplierStore
         if (m_filePath == null || !File.Exists(m_filePath)) return;
         try {
             foreach (string line in File.ReadAllLines(m_filePath)) {
-                // Malformed lines are skipped; a repeated id keeps its last value.
+                // Malformed lines and values that are no boost are skipped; a repeated id keeps its last kept value.
                 int sep = line.IndexOf('=');
                 if (sep > 0
                     && int.TryParse(line.Substring(0, sep), NumberStyles.Integer, CultureInfo.InvariantCulture, out int id)
@@ -173,11 +164,20 @@ internal sealed class BoostMultiplierStore
         catch (Exception) { }
     }
 
+    /// <summary>The existing entities of type T among the stored ids.</summary>
+    public List<T> LiveEntities<T>(EntitiesManager entities) where T : class, IEntity
+    {
+        var live = new List<T>();
+        foreach (int id in Values.Keys)
+            if (entities.TryGetEntity(new EntityId(id), out T? e)) live.Add(e!);
+        return live;
+    }
+
     public void BeginBatch() => m_batchDepth++;
 
     public void EndBatch()
     {
-        if (m_batchDepth == 0 || --m_batchDepth > 0) return;
+        if (--m_batchDepth > 0) return;
         if (m_saveDue) Save();
         if (m_refreshDue) RefreshWindow();
     }
@@ -193,7 +193,7 @@ internal sealed class BoostMultiplierStore
         m_saveDue = m_batchDepth > 0;
         if (m_saveDue || m_filePath == null) return;
         try {
-            Directory.CreateDirectory(m_configDir);
+            Directory.CreateDirectory(Path.GetDirectoryName(m_filePath)!);
             var lines = new List<string>(Values.Count);
             foreach (var kv in Values)
                 lines.Add(kv.Key.ToString(CultureInfo.InvariantCulture) + "=" + kv.Value.ToString(CultureInfo.InvariantCulture));

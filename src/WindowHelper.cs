@@ -17,7 +17,7 @@ public static class WindowHelper
 
     public static void MakeDraggable(Window window)
     {
-        if (window == null || s_windows.TryGetValue(window, out _)) return;
+        if (s_windows.TryGetValue(window, out _)) return;
         var state = new DragState();
         s_windows.Add(window, state);
         VisualElement header = window.HeaderElement;

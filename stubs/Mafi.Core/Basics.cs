@@ -23,12 +23,11 @@ namespace Mafi
         private Option(T value) { m_value = value; HasValue = value != null; }
         public static Option<T> None => default;
         public static Option<T> Create(T value) => new Option<T>(value);
-        public static implicit operator Option<T>(T value) => new Option<T>(value);
         public override string ToString() => HasValue ? $"Some({m_value})" : "None";
     }
 
     /// <summary>A percentage kept in hundredths of a percent (100% = 10000).</summary>
-    public readonly struct Percent : IEquatable<Percent>
+    public readonly struct Percent
     {
         public readonly int RawValue;
         private Percent(int raw) { RawValue = raw; }
@@ -38,8 +37,7 @@ namespace Mafi
         public float ToFloat() => RawValue / 10000f;
         public int ToIntPercentRounded() => (int)Math.Round(RawValue / 100.0, MidpointRounding.AwayFromZero);
         public int Apply(int value) => (int)Math.Round((long)value * RawValue / 10000.0, MidpointRounding.AwayFromZero);
-        public bool Equals(Percent other) => RawValue == other.RawValue;
-        public override bool Equals(object obj) => obj is Percent p && Equals(p);
+        public override bool Equals(object obj) => obj is Percent p && p.RawValue == RawValue;
         public override int GetHashCode() => RawValue;
         public static bool operator ==(Percent a, Percent b) => a.RawValue == b.RawValue;
         public static bool operator !=(Percent a, Percent b) => a.RawValue != b.RawValue;
@@ -52,7 +50,7 @@ namespace Mafi
     }
 
     /// <summary>Fixed-point number with 16 fractional bits.</summary>
-    public readonly struct Fix32 : IEquatable<Fix32>
+    public readonly struct Fix32
     {
         private const long ONE = 1 << 16;
         public readonly int RawValue;
@@ -61,21 +59,13 @@ namespace Mafi
         public static Fix32 FromInt(int value) => new Fix32(value * ONE);
         public static Fix32 FromFloat(float value) => new Fix32((long)Math.Round(value * (double)ONE));
         public double ToDouble() => RawValue / (double)ONE;
-        public float ToFloat() => (float)ToDouble();
         public bool IsPositive => RawValue > 0;
         public static Fix32 Min(Fix32 a, Fix32 b) => a.RawValue <= b.RawValue ? a : b;
-        public static Fix32 operator +(Fix32 a, Fix32 b) => new Fix32((long)a.RawValue + b.RawValue);
-        public static Fix32 operator -(Fix32 a, Fix32 b) => new Fix32((long)a.RawValue - b.RawValue);
         public static Fix32 operator *(Fix32 a, int b) => new Fix32((long)a.RawValue * b);
         public static bool operator <(Fix32 a, Fix32 b) => a.RawValue < b.RawValue;
         public static bool operator >(Fix32 a, Fix32 b) => a.RawValue > b.RawValue;
         public static bool operator <=(Fix32 a, Fix32 b) => a.RawValue <= b.RawValue;
         public static bool operator >=(Fix32 a, Fix32 b) => a.RawValue >= b.RawValue;
-        public static bool operator ==(Fix32 a, Fix32 b) => a.RawValue == b.RawValue;
-        public static bool operator !=(Fix32 a, Fix32 b) => a.RawValue != b.RawValue;
-        public bool Equals(Fix32 other) => RawValue == other.RawValue;
-        public override bool Equals(object obj) => obj is Fix32 f && Equals(f);
-        public override int GetHashCode() => RawValue;
         public override string ToString() => ToDouble().ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -90,7 +80,6 @@ namespace Mafi
     /// <summary>Computing power in TFlops.</summary>
     public readonly record struct Computing(int Value)
     {
-        public static readonly Computing Zero = default;
         public override string ToString() => Value + " TF";
     }
 
@@ -113,15 +102,14 @@ namespace Mafi
         public override string ToString() => Value.ToString();
     }
 
-    public readonly struct ColorRgba : IEquatable<ColorRgba>
+    public readonly struct ColorRgba
     {
         public readonly byte R, G, B, A;
         public ColorRgba(int r, int g, int b, int a = 255) { R = (byte)r; G = (byte)g; B = (byte)b; A = (byte)a; }
-        public bool Equals(ColorRgba o) => R == o.R && G == o.G && B == o.B && A == o.A;
-        public override bool Equals(object obj) => obj is ColorRgba c && Equals(c);
+        public override bool Equals(object obj) => obj is ColorRgba c && this == c;
         public override int GetHashCode() => (R << 24) | (G << 16) | (B << 8) | A;
-        public static bool operator ==(ColorRgba a, ColorRgba b) => a.Equals(b);
-        public static bool operator !=(ColorRgba a, ColorRgba b) => !a.Equals(b);
+        public static bool operator ==(ColorRgba a, ColorRgba b) => a.R == b.R && a.G == b.G && a.B == b.B && a.A == b.A;
+        public static bool operator !=(ColorRgba a, ColorRgba b) => !(a == b);
         public override string ToString() => $"RGBA({R}, {G}, {B}, {A})";
     }
 

@@ -1,12 +1,10 @@
 // Stand-in for the host game's production buildings (Mafi.Core assembly): machines, ore
 // sorters, offices and waste sorters. Not the game's code: written from the calls the mod in
 // src/ makes. Costs come from the prototype; SimUpdate does one tick of work.
-using System;
 using System.Runtime.CompilerServices;
 using Mafi.Core.Blueprints;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
-using Mafi.Core.Factory;
 using Mafi.Core.Factory.ComputingPower;
 using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Maintenance;
@@ -58,9 +56,8 @@ namespace Mafi.Core.Factory.Machines
     {
         /// <summary>Ticks one recipe takes at 100% speed.</summary>
         public int RecipeDuration = 10;
-        public int InputPerRecipe = 0, OutputPerRecipe = 1, OutputCapacity = 1000;
-        public MachineProto(string id, string name, int electricityKw = 100, int workers = 4, int maintenancePerMonth = 2, int computing = 2)
-            : base(id, name, electricityKw, workers, maintenancePerMonth, computing) { }
+        public int OutputPerRecipe = 1, OutputCapacity = 1000;
+        public MachineProto(string id, string name, int workers = 4) : base(id, name, 100, workers, 2, 2) { }
     }
 
     public class Machine : StaticEntity, IEntityWithSimUpdate, IElectricityConsumingEntity, IEntityWithWorkers,
@@ -75,7 +72,7 @@ namespace Mafi.Core.Factory.Machines
         /// <summary>The speed the machine works at now.</summary>
         public Percent SpeedFactor => m_speedFactor;
         public int RecipesCompleted { get; private set; }
-        public int InputBuffer { get; private set; }
+        /// <summary>Finished products; nothing takes them out, so a machine stops once it is full.</summary>
         public int OutputBuffer { get; private set; }
         /// <summary>A paused machine cannot work (category D).</summary>
         public bool IsPaused { get; set; }
@@ -95,23 +92,16 @@ namespace Mafi.Core.Factory.Machines
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void updateSpeedFactor() => m_speedFactor = m_speedFactorBase;
 
-        /// <summary>Stand-in: puts input products in; returns how many were taken.</summary>
-        public int AddInput(int count) { InputBuffer += count; return count; }
-        /// <summary>Stand-in: takes all finished products out.</summary>
-        public int TakeOutput() { int n = OutputBuffer; OutputBuffer = 0; return n; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         void IEntityWithSimUpdate.SimUpdate()
         {
             if (IsPaused) { ProductivityCounterHistory.Record(3); return; }
-            if (InputBuffer < Prototype.InputPerRecipe) { ProductivityCounterHistory.Record(1); return; }
             if (OutputBuffer + Prototype.OutputPerRecipe > Prototype.OutputCapacity) { ProductivityCounterHistory.Record(2); return; }
             ProductivityCounterHistory.Record(0);
             m_recipeProgress += m_speedFactor.ToFloat();
-            while (m_recipeProgress >= Prototype.RecipeDuration && InputBuffer >= Prototype.InputPerRecipe)
+            while (m_recipeProgress >= Prototype.RecipeDuration)
             {
                 m_recipeProgress -= Prototype.RecipeDuration;
-                InputBuffer -= Prototype.InputPerRecipe;
                 OutputBuffer += Prototype.OutputPerRecipe;
                 RecipesCompleted++;
             }
@@ -203,8 +193,7 @@ namespace Mafi.Core.Buildings.Offices
         /// <summary>Ticks one recipe takes.</summary>
         public int RecipeDuration = 20;
         public int FocusPointsPerRecipe = 4;
-        public OfficeBuildingProto(string id, string name, int electricityKw = 50, int workers = 10, int maintenancePerMonth = 2, int computing = 4)
-            : base(id, name, electricityKw, workers, maintenancePerMonth, computing) { }
+        public OfficeBuildingProto(string id, string name) : base(id, name, 50, 10, 2, 4) { }
     }
 
     public class OfficeBuilding : StaticEntity, IEntityWithSimUpdate, IElectricityConsumingEntity, IEntityWithWorkers,
@@ -251,8 +240,7 @@ namespace Mafi.Core.Buildings.Waste
     {
         /// <summary>Ticks one batch takes.</summary>
         public int RecyclingDuration = 20;
-        public WasteSortingPlantProto(string id, string name, int electricityKw = 200, int workers = 8, int maintenancePerMonth = 3, int computing = 0)
-            : base(id, name, electricityKw, workers, maintenancePerMonth, computing) { }
+        public WasteSortingPlantProto(string id, string name) : base(id, name, 200, 8, 3, 0) { }
     }
 
     public class WasteSortingPlant : StaticEntity, IEntityWithSimUpdate, IElectricityConsumingEntity, IEntityWithWorkers,

@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Mafi.Core.Entities;
 using Mafi.Core.Factory.ComputingPower;
 using Mafi.Core.Factory.ElectricPower;
 using Mafi.Core.Maintenance;
@@ -12,12 +11,11 @@ using Mafi.Localization;
 
 namespace Mafi.Core
 {
-    public readonly struct EntityId : IEquatable<EntityId>
+    public readonly struct EntityId
     {
         public readonly int Value;
         public EntityId(int value) { Value = value; }
-        public bool Equals(EntityId other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is EntityId e && Equals(e);
+        public override bool Equals(object obj) => obj is EntityId e && e.Value == Value;
         public override int GetHashCode() => Value;
         public static bool operator ==(EntityId a, EntityId b) => a.Value == b.Value;
         public static bool operator !=(EntityId a, EntityId b) => a.Value != b.Value;
@@ -49,7 +47,7 @@ namespace Mafi.Core.Prototypes
 
         public ID Id { get; }
         public Str Strings { get; }
-        public Proto(string id, string name) { Id = new ID(id); Strings = new Str(new LocStr(id + "__name", name)); }
+        public Proto(string id, string name) { Id = new ID(id); Strings = new Str(new LocStr(name)); }
         public override string ToString() => Id.Value;
     }
 
@@ -106,7 +104,6 @@ namespace Mafi.Core.Entities
 
         public event Action<IEntity> EntityRemoved;
 
-
         public void AddEntity(IEntity entity)
         {
             if (m_byId.ContainsKey(entity.Id)) throw new InvalidOperationException($"Entity id {entity.Id} is already used.");
@@ -137,8 +134,6 @@ namespace Mafi.Core.Entities
             foreach (IEntity e in m_entities.ToList())
                 if (e is IEntityWithSimUpdate s && m_byId.ContainsKey(e.Id)) s.SimUpdate();
         }
-
-        public void SimSteps(int count) { for (int i = 0; i < count; i++) SimStep(); }
     }
 }
 

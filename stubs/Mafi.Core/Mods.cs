@@ -26,6 +26,8 @@ namespace Mafi.Core.Mods
         public ModManifest(string rootDirectoryPath) { RootDirectoryPath = rootDirectoryPath; }
     }
 
+    /// <summary>A mod. The stand-in host calls the mod's own members directly, so only what the
+    /// stand-in itself reads through the interface is declared.</summary>
     /// <summary>What the host calls on a mod: prototypes, dependencies, then initialization.</summary>
     public interface IMod
     {
@@ -42,15 +44,13 @@ namespace Mafi.Core.Mods
         void MigrateJsonConfig(VersionSlim savedVersion, Dict<string, object> savedValues);
     }
 
-    /// <summary>The mod's config.json: each key an object with "default", "is_integer", "min",
-    /// "max" and "description". Values live in memory; the file is only read.</summary>
+    /// <summary>The mod's config.json: each key an object with "default", "min" and "max" (other
+    /// fields are not used). Values live in memory; the file is only read.</summary>
     public sealed class ModJsonConfig
     {
         private sealed class Entry
         {
             public double Value, Min = double.MinValue, Max = double.MaxValue;
-            public bool IsInteger;
-            public string Description = "";
         }
 
         private readonly Dictionary<string, Entry> m_entries = new();
@@ -67,17 +67,13 @@ namespace Mafi.Core.Mods
                 {
                     if (p.Value.ValueKind != JsonValueKind.Object || !p.Value.TryGetProperty("default", out JsonElement def)) continue;
                     var e = new Entry { Value = def.GetDouble() };
-                    if (p.Value.TryGetProperty("is_integer", out JsonElement isInt)) e.IsInteger = isInt.GetBoolean();
                     if (p.Value.TryGetProperty("min", out JsonElement min)) e.Min = min.GetDouble();
                     if (p.Value.TryGetProperty("max", out JsonElement max)) e.Max = max.GetDouble();
-                    if (p.Value.TryGetProperty("description", out JsonElement d)) e.Description = d.GetString();
                     m_entries[p.Name] = e;
                 }
             }
             catch (Exception ex) { Log.Error($"Failed to read '{path}': {ex.Message}"); }
         }
-
-        public IEnumerable<string> Keys => m_entries.Keys;
 
         /// <summary>The key's value; throws for a key that is not in the config.</summary>
         public int GetInt(string key) =>

@@ -72,15 +72,14 @@ namespace Mafi.Localization
     {
         public static string CurrentLanguage { get; set; } = "en";
 
-        /// <summary>A string that is shown as given, whatever the current language.</summary>
-        public static LocStr CreateAlreadyLocalizedStr(string key, string text) => new LocStr(key, text);
+        /// <summary>A string that is shown as given, whatever the current language (the key is not kept).</summary>
+        public static LocStr CreateAlreadyLocalizedStr(string key, string text) => new LocStr(text);
     }
 
     public readonly struct LocStr
     {
-        public readonly string Id;
         public readonly string TranslatedString;
-        public LocStr(string id, string translatedString) { Id = id; TranslatedString = translatedString ?? ""; }
+        public LocStr(string translatedString) { TranslatedString = translatedString ?? ""; }
         public LocStrFormatted AsFormatted => new LocStrFormatted(TranslatedString);
         public override string ToString() => TranslatedString ?? "";
     }

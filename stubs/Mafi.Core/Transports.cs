@@ -18,28 +18,14 @@ namespace Mafi.Core.Products
 
     public class ProductProto : Proto
     {
-        public static readonly ProductProto Maintenance = new ProductProto("Maintenance1", "Maintenance I", CountableProductProto.ProductType);
-        public ProductType Type { get; }
-        public ProductProto(string id, string name, ProductType type) : base(id, name) { Type = type; }
+        public static readonly ProductProto Maintenance = new ProductProto("Maintenance1", "Maintenance I");
+        public ProductProto(string id, string name) : base(id, name) { }
     }
 
-    public sealed class CountableProductProto : ProductProto
-    {
-        public static readonly ProductType ProductType = new ProductType("Countable");
-        public CountableProductProto(string id, string name) : base(id, name, ProductType) { }
-    }
-
-    public sealed class FluidProductProto : ProductProto
-    {
-        public static readonly ProductType ProductType = new ProductType("Fluid");
-        public FluidProductProto(string id, string name) : base(id, name, ProductType) { }
-    }
-
-    public sealed class MoltenProductProto : ProductProto
-    {
-        public static readonly ProductType ProductType = new ProductType("Molten");
-        public MoltenProductProto(string id, string name) : base(id, name, ProductType) { }
-    }
+    // The product kinds; the mod uses only their ProductType (no product of these kinds is built).
+    public static class CountableProductProto { public static readonly ProductType ProductType = new ProductType("Countable"); }
+    public static class FluidProductProto { public static readonly ProductType ProductType = new ProductType("Fluid"); }
+    public static class MoltenProductProto { public static readonly ProductType ProductType = new ProductType("Molten"); }
 }
 
 namespace Mafi.Core.Ports
@@ -69,22 +55,15 @@ namespace Mafi.Core.Factory.Transports
     public sealed class TransportProto : StaticEntityProto
     {
         /// <summary>Waypoints kept between two products on the transport.</summary>
-        public int ProductSpacingWaypoints;
+        public int ProductSpacingWaypoints = 10;
         /// <summary>Waypoints a product moves per tick.</summary>
-        public float SpeedPerTick;
+        public float SpeedPerTick = 2f;
         public IoPortShapeProto PortsShape;
         /// <summary>Power per tile of length.</summary>
-        public Electricity BaseElectricityCost;
+        public Electricity BaseElectricityCost = new Electricity(1);
 
-        public TransportProto(string id, string name, ProductType productType, int productSpacingWaypoints = 10,
-            float speedPerTick = 2f, int baseElectricityKw = 1, int maintenancePerMonth = 1)
-            : base(id, name, 0, 0, maintenancePerMonth, 0)
-        {
-            ProductSpacingWaypoints = productSpacingWaypoints;
-            SpeedPerTick = speedPerTick;
-            PortsShape = new IoPortShapeProto(productType);
-            BaseElectricityCost = new Electricity(baseElectricityKw);
-        }
+        public TransportProto(string id, string name, ProductType productType) : base(id, name, 0, 0, 1, 0)
+            => PortsShape = new IoPortShapeProto(productType);
 
         /// <summary>Products per tick at full speed.</summary>
         public PartialQuantity ThroughputPerTick => new PartialQuantity(Fix32.FromFloat(SpeedPerTick / ProductSpacingWaypoints));
@@ -137,7 +116,6 @@ namespace Mafi.Core.Factory.Transports
 
         public TransportProto Prototype { get; }
         public TransportTrajectory Trajectory { get; }
-        public int ProductsCount => m_products.Count;
         public int ProductsDelivered { get; private set; }
 
         public Transport(EntityId id, TransportTrajectory trajectory) : base(id, trajectory.CenterTile)
@@ -220,8 +198,8 @@ namespace Mafi.Core.Factory.Sorters
 {
     public sealed class SorterProto : Proto
     {
-        public int ThroughputPerTick;
-        public SorterProto(string id, string name, int throughputPerTick = 4) : base(id, name) { ThroughputPerTick = throughputPerTick; }
+        public int ThroughputPerTick = 4;
+        public SorterProto(string id, string name) : base(id, name) { }
     }
 
     /// <summary>Passes queued products on, at most its throughput per tick.</summary>
@@ -231,7 +209,7 @@ namespace Mafi.Core.Factory.Sorters
         private int m_queued;
         public SorterProto Prototype { get; }
         public int ProductsPassed { get; private set; }
-        public Sorter(EntityId id, SorterProto proto, Tile3i tile) : base(id, tile) { Prototype = proto; updateThroughput(); initConsumers(); }
+        public Sorter(EntityId id, SorterProto proto, Tile3i tile) : base(id, tile) { Prototype = proto; updateThroughput(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void updateThroughput() => m_throughputPerTick = Prototype.ThroughputPerTick;
         /// <summary>Stand-in: queues products to pass.</summary>
@@ -244,8 +222,8 @@ namespace Mafi.Core.Factory.Lifts
 {
     public sealed class LiftProto : Proto
     {
-        public int ThroughputPerTick;
-        public LiftProto(string id, string name, int throughputPerTick = 4) : base(id, name) { ThroughputPerTick = throughputPerTick; }
+        public int ThroughputPerTick = 4;
+        public LiftProto(string id, string name) : base(id, name) { }
     }
 
     /// <summary>Passes queued products on, at most its throughput per tick.</summary>
@@ -255,7 +233,7 @@ namespace Mafi.Core.Factory.Lifts
         private int m_queued;
         public LiftProto Prototype { get; }
         public int ProductsPassed { get; private set; }
-        public Lift(EntityId id, LiftProto proto, Tile3i tile) : base(id, tile) { Prototype = proto; updateThroughput(); initConsumers(); }
+        public Lift(EntityId id, LiftProto proto, Tile3i tile) : base(id, tile) { Prototype = proto; updateThroughput(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void updateThroughput() => m_throughputPerTick = Prototype.ThroughputPerTick;
         /// <summary>Stand-in: queues products to pass.</summary>
@@ -268,8 +246,8 @@ namespace Mafi.Core.Factory.Zippers
 {
     public sealed class MiniZipperProto : Proto
     {
-        public int ThroughputPerTick;
-        public MiniZipperProto(string id, string name, int throughputPerTick = 4) : base(id, name) { ThroughputPerTick = throughputPerTick; }
+        public int ThroughputPerTick = 4;
+        public MiniZipperProto(string id, string name) : base(id, name) { }
     }
 
     /// <summary>A connector: passes queued products on, at most its throughput per tick.</summary>
@@ -279,7 +257,7 @@ namespace Mafi.Core.Factory.Zippers
         private int m_queued;
         public MiniZipperProto Prototype { get; }
         public int ProductsPassed { get; private set; }
-        public MiniZipper(EntityId id, MiniZipperProto proto, Tile3i tile) : base(id, tile) { Prototype = proto; updateThroughput(); initConsumers(); }
+        public MiniZipper(EntityId id, MiniZipperProto proto, Tile3i tile) : base(id, tile) { Prototype = proto; updateThroughput(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void updateThroughput() => m_throughputPerTick = Prototype.ThroughputPerTick;
         /// <summary>Stand-in: queues products to pass.</summary>

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Mafi;
 using Mafi.Localization;
 using Mafi.Unity.UiToolkit.Library.Color;
 using UnityEngine;
@@ -75,6 +74,9 @@ namespace Mafi.Unity.UiToolkit.Component
             m_children.Clear();
             RootElement.Clear();
         }
+
+        protected static void SetPadding(VisualElement e, float padding)
+            => e.style.paddingLeft = e.style.paddingRight = e.style.paddingTop = e.style.paddingBottom = padding;
 
         /// <summary>Space put between the child components added from now on (Row, Column, Panel).</summary>
         protected void SetGap(Px? gap, bool horizontal)

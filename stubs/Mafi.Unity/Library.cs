@@ -1,6 +1,5 @@
 // Stand-in for the host game's UI (assembly Mafi.Unity), written from the mod's calls; not the game's code.
 using System;
-using Mafi;
 using Mafi.Localization;
 using Mafi.Unity.UiToolkit.Component;
 using UnityEngine;
@@ -41,8 +40,6 @@ namespace Mafi.Unity.UiToolkit.Library
     {
         private readonly Button m_style;
 
-        public bool IsSelected { get; private set; }
-
         public ButtonText(Button style, LocStrFormatted text, Action onClick)
             : base(new UnityEngine.UIElements.Label(UiText.Of(text)))
         {
@@ -56,7 +53,6 @@ namespace Mafi.Unity.UiToolkit.Library
 
         public ButtonText Selected(bool selected)
         {
-            IsSelected = selected;
             RootElement.style.backgroundColor = selected ? m_style.SelectedColor : m_style.Normal;
             return this;
         }
@@ -86,9 +82,7 @@ namespace Mafi.Unity.UiToolkit.Library
         {
             RootElement.style.flexDirection = FlexDirection.Row;
             SetGap(gap, horizontal: true);
-            if (padding is Px p)
-                RootElement.style.paddingLeft = RootElement.style.paddingRight =
-                    RootElement.style.paddingTop = RootElement.style.paddingBottom = p.Pixels;
+            if (padding is Px p) SetPadding(RootElement, p.Pixels);
             if (height is Px h) RootElement.style.height = h.Pixels;
         }
     }
@@ -113,8 +107,7 @@ namespace Mafi.Unity.UiToolkit.Library
     {
         public Panel()
         {
-            RootElement.style.paddingLeft = RootElement.style.paddingRight =
-                RootElement.style.paddingTop = RootElement.style.paddingBottom = 6f;
+            SetPadding(RootElement, 6f);
             RootElement.style.backgroundColor = new UnityEngine.Color(0.13f, 0.15f, 0.17f, 0.9f);
         }
 

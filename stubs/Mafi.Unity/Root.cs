@@ -129,7 +129,6 @@ namespace Mafi.Unity
         internal static void Attach(string name, Action tick)
         {
             var go = new GameObject(name);
-            UnityEngine.Object.DontDestroyOnLoad(go);
             go.AddComponent<FrameHook>().m_tick = tick;
         }
 

@@ -49,8 +49,7 @@ namespace Mafi.Unity.UiToolkit.Library
             RootElement.Add(HeaderElement);
 
             Body = new Column();
-            Body.RootElement.style.paddingLeft = Body.RootElement.style.paddingRight =
-                Body.RootElement.style.paddingTop = Body.RootElement.style.paddingBottom = 8f;
+            SetPadding(Body.RootElement, 8f);
             Add(Body);
             WindowSize(new Px(m_width), new Px(m_height));
         }

@@ -1,4 +1,5 @@
 // Stand-in for the host game's UI (assembly Mafi.Unity), written from the mod's calls; not the game's code.
+using System;
 using System.Collections.Generic;
 using Mafi.Core.Entities;
 using Mafi.Core.Entities.Static;
@@ -41,7 +42,6 @@ namespace Mafi.Unity.InputControl
         {
             entity = null;
             UnityEngine.Camera cam = UnityEngine.Camera.main;
-            if (cam == null) return false;
             Vector3 mouse = UnityEngine.Input.mousePosition;
             float best = PickRadiusPx;
             foreach (IRenderedEntity candidate in m_entities.GetAllEntitiesOfType<IRenderedEntity>())
@@ -53,7 +53,7 @@ namespace Mafi.Unity.InputControl
                 Vector3 sp = cam.WorldToScreenPoint(new Vector3(tile.X * 2f, tile.Z * 2f, tile.Y * 2f));
                 if (sp.z < 0f) continue;
                 float dx = sp.x - mouse.x, dy = sp.y - mouse.y;
-                float distance = Mathf.Sqrt(dx * dx + dy * dy);
+                float distance = MathF.Sqrt(dx * dx + dy * dy);
                 if (distance < best)
                 {
                     best = distance;

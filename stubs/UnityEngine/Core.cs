@@ -11,13 +11,10 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; }
-        internal bool m_destroyed, m_dontDestroyOnLoad;
-        /// <summary>Keeps the object alive across <see cref="EngineLoop.LoadScene"/>.</summary>
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if (target is Component c) target = c.gameObject;
-            target.m_dontDestroyOnLoad = true;
-        }
+        internal bool m_destroyed;
+        /// <summary>Keeps the object alive when another scene loads. The stand-in engine has one scene and
+        /// never loads another, so every object already lives on: nothing to record.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
         public static void Destroy(Object obj)
         {
             if (obj is GameObject go) { go.m_destroyed = true; GameObject.s_all.Remove(go); foreach (var c in go.m_components) c.m_destroyed = true; }
@@ -60,12 +57,7 @@ namespace UnityEngine
         public Vector3 position { get; set; }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool m_started;
         /// <summary>Runs the routine up to its first yield at once; the frame loop moves it on.</summary>
@@ -78,40 +70,27 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float m_seconds;
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour m_owner;
-        private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
+        private readonly IEnumerator m_routine;
         private float m_resumeAt;
         internal bool m_done;
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_owner = owner; m_routine = routine; }
 
-        /// <summary>Moves the routine on when its current wait is over (WaitForSeconds by Time.time,
-        /// null for one frame, a nested IEnumerator or Coroutine until it ends).</summary>
+        /// <summary>Moves the routine on when its wait is over: WaitForSeconds by Time.time, anything else
+        /// (the mod yields nothing else) for one frame.</summary>
         internal void Advance()
         {
-            while (m_stack.Count > 0)
-            {
-                var top = m_stack.Peek();
-                if (top.Current is Coroutine inner && !inner.m_done) return;
-                if (top.Current is WaitForSeconds && Time.time < m_resumeAt) return;
-                if (!top.MoveNext()) { m_stack.Pop(); continue; }
-                switch (top.Current)
-                {
-                    case WaitForSeconds w: m_resumeAt = Time.time + w.m_seconds; return;
-                    case IEnumerator nested: m_stack.Push(nested); continue;
-                    default: return;
-                }
-            }
-            m_done = true;
+            if (Time.time < m_resumeAt) return;
+            if (!m_routine.MoveNext()) m_done = true;
+            else if (m_routine.Current is WaitForSeconds w) m_resumeAt = Time.time + w.m_seconds;
         }
     }
 
@@ -161,13 +140,6 @@ namespace UnityEngine
             foreach (var p in RuntimePanel.s_live.ToArray()) p.Layout();
         }
 
-        /// <summary>Loading another scene: objects not marked DontDestroyOnLoad are destroyed.</summary>
-        public static void LoadScene()
-        {
-            foreach (var go in GameObject.s_all.ToArray()) if (!go.m_dontDestroyOnLoad) Object.Destroy(go);
-            Time.timeSinceLevelLoad = 0f;
-        }
-
         /// <summary>Back to a fresh engine: no objects, panels, scheduled items, input or time.</summary>
         public static void Reset()
         {
@@ -188,7 +160,7 @@ namespace UnityEngine
             var list = new List<MonoBehaviour>();
             foreach (var go in GameObject.s_all.ToArray())
                     foreach (var c in go.m_components)
-                        if (c is MonoBehaviour b && b.enabled && !b.m_destroyed) list.Add(b);
+                        if (c is MonoBehaviour b && !b.m_destroyed) list.Add(b);
             return list;
         }
 

@@ -1,35 +1,35 @@
 // Stand-in for Unity's immediate-mode GUI and textures. Drawing is recorded, not rendered.
 // Written for this mod's stand-in host; it is not Unity's code.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    // Unity's numbers of the members the mod uses.
+    public enum TextAnchor { UpperCenter = 1, MiddleLeft = 3, MiddleCenter = 4 }
+    public enum FontStyle { Bold = 1, Italic = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Texture : Object
     {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
         public TextureWrapMode wrapMode { get; set; }
     }
 
+    /// <summary>Keeps its pixels; nothing is drawn, so the format and mip chain are not kept.</summary>
     public class Texture2D : Texture
     {
         private readonly Color[] m_pixels;
-        public TextureFormat format { get; }
+        private readonly int m_width;
         /// <summary>True once Apply() uploaded the pixels set so far.</summary>
         public bool applied { get; private set; }
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width; this.height = height; this.format = format;
+            m_width = width;
             m_pixels = new Color[width * height];
         }
-        public void SetPixel(int x, int y, Color color) { m_pixels[y * width + x] = color; applied = false; }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixel(int x, int y, Color color) { m_pixels[y * m_width + x] = color; applied = false; }
         public void Apply() => applied = true;
     }
 
@@ -41,7 +41,7 @@ namespace UnityEngine
 
     public class GUIStyleState
     {
-        public Color textColor { get; set; } = Color.black;
+        public Color textColor { get; set; }
         public Texture2D background { get; set; }
     }
 
@@ -53,18 +53,21 @@ namespace UnityEngine
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public RectOffset padding { get; set; } = new RectOffset();
 
-        /// <summary>Plain text metrics: 0.55 em per character, 1.3 em per line, plus padding.</summary>
+        /// <summary>The text's size (see TextSize) plus the padding.</summary>
         public Vector2 CalcSize(GUIContent content)
         {
-            float em = fontSize > 0 ? fontSize : 13f;
-            string text = content?.text ?? "";
-            int longest = 0, lines = 1, run = 0;
-            foreach (char c in text)
-            {
-                if (c == '\n') { lines++; run = 0; } else run++;
-                if (run > longest) longest = run;
-            }
-            return new Vector2(longest * em * 0.55f + padding.horizontal, lines * em * 1.3f + padding.vertical);
+            Vector2 size = TextSize(content?.text ?? "", fontSize > 0 ? fontSize : 13f);
+            return new Vector2(size.x + padding.horizontal, size.y + padding.vertical);
+        }
+
+        /// <summary>Stand-in text metrics, also used by the UI layout: 0.55 em per character of the longest
+        /// line, 1.3 em per line.</summary>
+        internal static Vector2 TextSize(string text, float em)
+        {
+            string[] lines = text.Split('\n');
+            int longest = 0;
+            foreach (string line in lines) longest = Math.Max(longest, line.Length);
+            return new Vector2(longest * em * 0.55f, lines.Length * em * 1.3f);
         }
     }
 

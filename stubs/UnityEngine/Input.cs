@@ -4,21 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>Unity's key numbers (ASCII-based for the typing keys).</summary>
-    public enum KeyCode
-    {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Minus = 45, Period = 46,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-        KeypadEnter = 271, UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325,
-    }
-
-    [System.Flags]
-    public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
+    /// <summary>Unity's numbers of the keys the mod and the host use (mouse button n is Mouse0 + n).</summary>
+    public enum KeyCode { None = 0, Return = 13, Escape = 27, KeypadEnter = 271, Mouse0 = 323, Mouse1 = 324 }
 
     public static class Input
     {
@@ -42,11 +29,6 @@ namespace UnityEngine
         /// <summary>Text typed before the next frame; it reaches the focused UI element as key events.</summary>
         public static void TypeText(string text) => s_typed.AddRange(text);
 
-        internal static EventModifiers Modifiers =>
-            (GetKey(KeyCode.LeftShift) || GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
-            | (GetKey(KeyCode.LeftControl) || GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
-            | (GetKey(KeyCode.LeftAlt) || GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
-
         /// <summary>Down/Up hold for the one frame in which the state changed.</summary>
         internal static void BeginFrame()
         {
@@ -62,23 +44,8 @@ namespace UnityEngine
             mousePosition = default;
         }
 
-        /// <summary>The character a key types (letters upper-cased while Shift is held), or '\0'.</summary>
-        internal static char CharOf(KeyCode k)
-        {
-            if (k >= KeyCode.Alpha0 && k <= KeyCode.Alpha9) return (char)('0' + (k - KeyCode.Alpha0));
-            if (k >= KeyCode.Keypad0 && k <= KeyCode.Keypad9) return (char)('0' + (k - KeyCode.Keypad0));
-            if (k >= KeyCode.A && k <= KeyCode.Z) return (char)(((Modifiers & EventModifiers.Shift) != 0 ? 'A' : 'a') + (k - KeyCode.A));
-            switch (k)
-            {
-                case KeyCode.Space: return ' ';
-                case KeyCode.Minus: return '-';
-                case KeyCode.Period: return '.';
-                case KeyCode.Return: case KeyCode.KeypadEnter: return '\n';
-                case KeyCode.Backspace: return '\b';
-                case KeyCode.Tab: return '\t';
-                default: return '\0';
-            }
-        }
+        /// <summary>The character a key types (text is typed with TypeText), or '\0'.</summary>
+        internal static char CharOf(KeyCode k) => k == KeyCode.Return || k == KeyCode.KeypadEnter ? '\n' : '\0';
     }
 
     public static class Screen
@@ -88,7 +55,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public sealed class Camera : Behaviour
+    public sealed class Camera : Component
     {
         internal static Camera s_main;
         /// <summary>The one camera, looking straight down (from +Y) at the world.</summary>
@@ -99,7 +66,6 @@ namespace UnityEngine
                 if (s_main == null || s_main.m_destroyed)
                 {
                     var go = new GameObject("Main Camera");
-                    Object.DontDestroyOnLoad(go);
                     s_main = go.AddComponent<Camera>();
                     go.transform.position = new Vector3(0f, 100f, 0f);
                 }
@@ -107,7 +73,7 @@ namespace UnityEngine
             }
         }
         /// <summary>Stand-in: screen pixels per world unit of the top-down projection.</summary>
-        public float PixelsPerUnit = 10f;
+        private const float PixelsPerUnit = 10f;
 
         /// <summary>Top-down projection: x and z map to the screen (y from the bottom) around the screen
         /// centre; z of the result is the depth below the camera (positive in front).</summary>

@@ -14,8 +14,6 @@ namespace BoostPP.Tests;
 
 public class BuildingTests : BoostTest
 {
-    private T One<T>() => Host.World.OfType<T>().First();
-
     [Fact]
     public void OreSorterGetsCapacityMultipliersAndSortingSpeedBonus()
     {
@@ -39,17 +37,11 @@ public class BuildingTests : BoostTest
         Assert.Equal(600, sorters[0].Capacity.Value);
         Assert.Equal(28, sorters[0].SortedPerDuration.Value);
         Assert.Equal(800, sorters[1].Capacity.Value);
-    }
 
-    [Fact]
-    public void OreSorterSortingBonusTruncates()
-    {
-        LoadWithConfig(("oreSorterMaxBoostPercent", 300), ("oreSorterSortingSpeedBonus", 80));
-        var sorter = One<OreSortingPlant>();
-        BoostFromInspector(sorter, 104);
-        // 4 * 80 / 200 = 1.6, then 2 * 80 / 200 = 0.8
+        BoostFromInspector(sorters[0], 104);
+        // the bonus truncates: 4 * 80 / 200 = 1.6, then 2 * 80 / 200 = 0.8
         Assert.NotNull(FindUi("Sorting boost: +1%"));
-        BoostFromInspector(sorter, 102);
+        BoostFromInspector(sorters[0], 102);
         Assert.NotNull(FindUi("Sorting boost: +0%"));
     }
 
@@ -91,7 +83,6 @@ public class BuildingTests : BoostTest
     [Fact]
     public void BoostedWasteSorterFinishesBatchesFaster()
     {
-        LoadWithConfig();
         var waste = One<WasteSortingPlant>();
         BoostFromInspector(waste, 200);
         Host.Run(3f);
@@ -149,7 +140,7 @@ public class BuildingTests : BoostTest
     {
         Directory.CreateDirectory(Path.GetDirectoryName(BoostsPath)!);
         File.WriteAllText(BoostsPath, "50=200");
-        LoadWithConfig();
+        Reload();
         var late = new OreSortingPlant(new EntityId(50), Host.Protos.Get<OreSortingPlantProto>("OreSortingPlantT1"), new Tile3i(500, 0, 0));
         Host.Run(1f);
         Host.Entities.AddEntity(late);

@@ -1,4 +1,3 @@
-using System.Linq;
 using Mafi;
 using Mafi.Core;
 using Mafi.Core.Buildings.Offices;
@@ -15,7 +14,7 @@ public class CostTests : BoostTest
     public void BoostedMachineCostsFollowTheScalings()
     {
         LoadWithConfig(("workerScaling", 75), ("energyScaling", 150), ("maintenanceScaling", 350), ("computingScaling", 250));
-        var machine = Host.World.OfType<Machine>().First();
+        var machine = One<Machine>();
         BoostFromInspector(machine, 150);
         // 100 kW * (1 + 0.5 * 1.5), ceil(4 * 1.375) workers, 2 * round(2.75) a month, (int)(2 * 2.25) computing
         Assert.Equal(175, machine.ElectricityConsumer.PowerDemanded.Value);
@@ -35,7 +34,7 @@ public class CostTests : BoostTest
     public void CostMultiplierRounding()
     {
         LoadWithConfig(("workerScaling", 75), ("maintenanceScaling", 350), ("officeWorkerScaling", 0));
-        var machine = Host.World.OfType<Machine>().First();
+        var machine = One<Machine>();
         BoostManager.TrySetBoostRate(machine, 110.Percent(), out _);
         // workers ceil(4 * 1.075); maintenance factor round(1.35) = 1
         Assert.Equal(5, machine.WorkersNeeded);
@@ -49,7 +48,7 @@ public class CostTests : BoostTest
         BoostManager.TrySetBoostRate(idle, 150.Percent(), out _);
         Assert.Equal(1, idle.WorkersNeeded);
 
-        var office = Host.World.OfType<OfficeBuilding>().First();
+        var office = One<OfficeBuilding>();
         BoostManager.TrySetBoostRate(office, 200.Percent(), out _);
         Assert.Equal(10, office.WorkersNeeded);
     }

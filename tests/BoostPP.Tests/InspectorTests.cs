@@ -13,13 +13,6 @@ namespace BoostPP.Tests;
 /// <summary>Helpers for boosting buildings as the player does, with a known config.</summary>
 public abstract class BoostTest : HostTest
 {
-    /// <summary>Loads the save again with a config.json of every key: the defaults with the given values.</summary>
-    protected void LoadWithConfig(params (string Key, int? Value)[] values)
-    {
-        TestConfig.Write(ModDir, values);
-        Reload();
-    }
-
     protected string BoostsPath => Path.Combine(TestSupport.SaveDir(SaveName), "boosts.txt");
 
     protected string BoostsTxt => File.ReadAllText(BoostsPath);
@@ -48,11 +41,8 @@ public class InspectorTests : BoostTest
     public void TypedPercentBoostsMachineAndComesBackAfterReload()
     {
         var machines = Host.World.OfType<Machine>().ToArray();
-        Inspect(machines[0]);
+        BoostFromInspector(machines[0], 999);
         Assert.NotNull(FindUi("Boost++"));
-        Click("100%");
-        TypeText("999");
-        PressKey(KeyCode.Return);
         Assert.Equal(260, BoostManager.GetBoostPercent(machines[0].Id));
         Assert.NotNull(FindUi("260%"));
         Assert.Contains($"{machines[0].Id.Value}=260", BoostsTxt);
@@ -64,7 +54,7 @@ public class InspectorTests : BoostTest
         Assert.Equal(10, machines[1].RecipesCompleted - plain);
 
         Reload();
-        var machine = Host.World.OfType<Machine>().First();
+        var machine = One<Machine>();
         Assert.Equal(260.Percent(), machine.SpeedFactor);
         Inspect(machine);
         Assert.NotNull(FindUi("260%"));
@@ -78,7 +68,7 @@ public class InspectorTests : BoostTest
     [Fact]
     public void DraggingTheBarSetsThePercentOnRelease()
     {
-        var machine = Host.World.OfType<Machine>().First();
+        var machine = One<Machine>();
         Inspect(machine);
         Rect bar = FindUi("100%").parent.parent.Children().First().worldBound;
         MoveMouse(new Vector2(bar.x + bar.width / 4, bar.center.y));

@@ -9,21 +9,9 @@ namespace BoostPP.Tests;
 
 public class LoadingTests
 {
-    private static readonly Dictionary<string, Func<int>> Settings = new()
-    {
-        ["maxBoostPercent"] = () => BoostPPMod.MaxBoostPercent, ["workerScaling"] = () => BoostPPMod.WorkerScaling,
-        ["energyScaling"] = () => BoostPPMod.EnergyScaling, ["maintenanceScaling"] = () => BoostPPMod.MaintenanceScaling,
-        ["transportEnergyScaling"] = () => BoostPPMod.TransportEnergyScaling, ["computingScaling"] = () => BoostPPMod.ComputingScaling,
-        ["officeMaxBoostPercent"] = () => BoostPPMod.OfficeMaxBoostPercent, ["officeComputingScaling"] = () => BoostPPMod.OfficeComputingScaling,
-        ["officeWorkerScaling"] = () => BoostPPMod.OfficeWorkerScaling, ["officeEnergyScaling"] = () => BoostPPMod.OfficeEnergyScaling,
-        ["officeMaintenanceScaling"] = () => BoostPPMod.OfficeMaintenanceScaling, ["officeFocusScaling"] = () => BoostPPMod.OfficeFocusScaling,
-        ["oreSorterMaxBoostPercent"] = () => BoostPPMod.OreSorterMaxBoostPercent, ["oreSorterWorkerScaling"] = () => BoostPPMod.OreSorterWorkerScaling,
-        ["oreSorterEnergyScaling"] = () => BoostPPMod.OreSorterEnergyScaling, ["oreSorterMaintenanceScaling"] = () => BoostPPMod.OreSorterMaintenanceScaling,
-        ["oreSorterCapacityMultiplierT1"] = () => BoostPPMod.OreSorterCapacityMultiplierT1, ["oreSorterCapacityMultiplierT2"] = () => BoostPPMod.OreSorterCapacityMultiplierT2,
-        ["oreSorterSortingSpeedBonus"] = () => BoostPPMod.OreSorterSortingSpeedBonus, ["beltInventoryBonus"] = () => BoostPPMod.BeltInventoryBonus,
-        ["wasteMaxBoostPercent"] = () => BoostPPMod.WasteMaxBoostPercent, ["wasteWorkerScaling"] = () => BoostPPMod.WasteWorkerScaling,
-        ["wasteEnergyScaling"] = () => BoostPPMod.WasteEnergyScaling, ["wasteMaintenanceScaling"] = () => BoostPPMod.WasteMaintenanceScaling,
-    };
+    /// <summary>Each key's live value: the BoostPPMod property of the same name (the single capacity key has none).</summary>
+    private static readonly Dictionary<string, Func<int>> Settings = TestConfig.Keys.Where(k => k.Key != "oreSorterCapacityMultiplier")
+        .ToDictionary(k => k.Key, k => (Func<int>)(() => (int)typeof(BoostPPMod).GetProperty(char.ToUpper(k.Key[0]) + k.Key[1..])!.GetValue(null)!));
 
     private static readonly string[] Unchecked = { "workerScaling", "energyScaling", "maintenanceScaling", "transportEnergyScaling",
         "officeWorkerScaling", "officeEnergyScaling", "officeMaintenanceScaling", "oreSorterWorkerScaling", "oreSorterEnergyScaling",
@@ -73,7 +61,7 @@ public class LoadingTests
     }
 
     [Fact]
-    public void RangeCheckedKeysKeepTheirDefaultOutOfRangeWhileUncheckedKeysAreTakenAsGiven()
+    public void RangeCheckedKeysRefuseOutOfRangeTakeTheirBoundsAndTheSingleCapacityKeySetsT2()
     {
         Load();
         var taken = Unchecked.Select((k, i) => (k, i % 2 == 0 ? 0 : -50)).ToArray();
@@ -88,11 +76,7 @@ public class LoadingTests
             ("oreSorterCapacityMultiplier", 501), ("oreSorterCapacityMultiplierT1", 501), ("oreSorterCapacityMultiplierT2", 501),
             ("oreSorterSortingSpeedBonus", 501), ("beltInventoryBonus", 101), ("wasteMaxBoostPercent", 1001));
         AssertSettings();
-    }
 
-    [Fact]
-    public void RangeBoundsAreTakenAndTheSingleCapacityKeySetsT2WhenT2IsOutOfRange()
-    {
         Load(("maxBoostPercent", 1000), ("computingScaling", 5000), ("officeMaxBoostPercent", 1000), ("officeComputingScaling", 5000),
             ("officeFocusScaling", 5000), ("oreSorterMaxBoostPercent", 1000), ("oreSorterCapacityMultiplier", 200),
             ("oreSorterCapacityMultiplierT1", 500), ("oreSorterCapacityMultiplierT2", 500), ("oreSorterSortingSpeedBonus", 500),

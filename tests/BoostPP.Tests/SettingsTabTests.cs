@@ -19,8 +19,7 @@ public class SettingsTabTests : HostTest
     [Fact]
     public void SaveResetBackupAndRestoreWriteTheConfigAndTheLiveValues()
     {
-        TestConfig.Write(ModDir, ("officeFocusScaling", 150));
-        Reload();
+        LoadWithConfig(("officeFocusScaling", 150));
         OpenSettings();
         // The first "Max Boost %" slider (machines) runs 100..1000: the middle of its track is 550.
         Click(FindUi("Max Boost %").parent[1]);

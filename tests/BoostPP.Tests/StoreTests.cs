@@ -58,8 +58,7 @@ public class StoreTests : HostTest
         Assert.Equal("own note", BoostCommentStore.GetComment(1));
         Assert.Equal(new[] { "boost_comments.txt" }, Directory.GetFiles(baseDir).Select(Path.GetFileName));
 
-        Host.Unload();
-        Host = Example.GameHost.Load(ModDir, "Other " + SaveName);
+        Reload("Other " + SaveName);
         Assert.Equal((100, 1f, 1f, "", 0), (BoostManager.GetBoostPercent(new EntityId(1)), Speed(7), Throughput(9),
             BoostRenameStore.GetRawRename(1), BoostGroupStore.Groups.Count));
         Assert.Equal("legacy note", BoostCommentStore.GetComment(1));
@@ -69,7 +68,7 @@ public class StoreTests : HostTest
     [Fact]
     public void BeltInventoryRampGivesNothingBelowItsStartPartInsideAndAllPastItsEnd()
     {
-        var belt = Host.World.OfType<Transport>().First();
+        var belt = One<Transport>();
         // MaxBoostPercent 260: the ramp runs from 180% to 244%; spacing 10 over 40 waypoints shrinks to 5 at most (bonus 100)
         foreach (var (pct, bonus, maxProducts) in new[] { (180, 0, 4), (181, 11, 5), (212, 43, 6), (244, 100, 8), (400, 100, 8) })
         {

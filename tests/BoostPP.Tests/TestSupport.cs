@@ -48,12 +48,21 @@ public abstract class HostTest : IDisposable
         Host = GameHost.Load(ModDir, SaveName);
     }
 
-    /// <summary>Leaves the save and loads it again, as the player would.</summary>
-    protected void Reload()
+    /// <summary>Leaves the save and loads it (or another save) again, as the player would.</summary>
+    protected void Reload(string? saveName = null)
     {
         Host.Unload();
-        Host = GameHost.Load(ModDir, SaveName);
+        Host = GameHost.Load(ModDir, saveName ?? SaveName);
     }
+
+    /// <summary>Loads the save again with a config.json of every key: the defaults with the given values.</summary>
+    protected void LoadWithConfig(params (string Key, int? Value)[] values)
+    {
+        TestConfig.Write(ModDir, values);
+        Reload();
+    }
+
+    protected T One<T>() => Host.World.OfType<T>().First();
 
     public void Dispose() => Host.Unload();
 
@@ -116,10 +125,10 @@ public abstract class HostTest : IDisposable
         Host.Frame();
     }
 
-    /// <summary>Waits for the mod's deferred HUD button (2.5 s) and clicks it, as the player opens the Boost Manager.</summary>
+    /// <summary>Waits for the mod's deferred HUD button (2.5 s) if not there yet and clicks it, as the player opens the Boost Manager.</summary>
     protected void ClickHudButton()
     {
-        Host.Run(3f);
+        if (HudButton(Ui) == null) Host.Run(3f);
         Click(HudButton(Ui) ?? throw new Xunit.Sdk.XunitException("No HUD button in:\n" + UiDump.Dump(Ui)));
     }
 

@@ -1,30 +1,20 @@
 using System.IO;
 using System.Linq;
 using Mafi;
-using Mafi.Core.Entities;
 using Mafi.Core.Factory.Lifts;
 using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Sorters;
 using Mafi.Core.Factory.Transports;
 using Mafi.Core.Factory.Zippers;
 using Mafi.Core.Ports;
-using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
 
 namespace BoostPP.Tests;
 
-public class TransportTests : HostTest
+public class TransportTests : BoostTest
 {
-    private Transport Belt => Host.World.OfType<Transport>().First();
-
-    private void TypePercent(IEntity entity, int pct)
-    {
-        ClickEntity(entity);
-        Click("100%");
-        TypeText(pct.ToString());
-        PressKey(KeyCode.Return);
-    }
+    private Transport Belt => One<Transport>();
 
     /// <summary>Offers the belt one product before each of the sim steps; returns the products delivered.</summary>
     private int Deliver(Transport belt, int steps)
@@ -38,8 +28,7 @@ public class TransportTests : HostTest
         return belt.ProductsDelivered - before;
     }
 
-    private (Sorter, Lift, MiniZipper) Passers() =>
-        (Host.World.OfType<Sorter>().First(), Host.World.OfType<Lift>().First(), Host.World.OfType<MiniZipper>().First());
+    private (Sorter, Lift, MiniZipper) Passers() => (One<Sorter>(), One<Lift>(), One<MiniZipper>());
 
     private static TextField? CommentBox(VisualElement root) =>
         root is TextField f && f.textEdition.placeholder == "Comment..." ? f
@@ -48,7 +37,7 @@ public class TransportTests : HostTest
     [Fact]
     public void BeltAt200PercentMovesFasterHoldsMoreDrawsScaledPowerAndComesBackAfterReload()
     {
-        TypePercent(Belt, 200);
+        BoostFromInspector(Belt, 200);
         Assert.Contains($"{Belt.Id.Value}=2", File.ReadAllText(Path.Combine(TestSupport.SaveDir(SaveName), "transport_speeds.txt")));
         // 40 waypoints: at 100% a product enters every 5 ticks and leaves after 20 (17 in 100 ticks); at 200% with spacing 8
         // (inventory ramp) every 2 ticks, leaving after 10
@@ -67,7 +56,7 @@ public class TransportTests : HostTest
     public void SorterLiftAndConnectorAt150PercentPassOneAndAHalfTimesAlsoAfterReload()
     {
         var (s, l, z) = Passers();
-        TypePercent(s, 150); TypePercent(l, 150); TypePercent(z, 150);
+        BoostFromInspector(s, 150); BoostFromInspector(l, 150); BoostFromInspector(z, 150);
         for (int round = 0; round < 2; round++)
         {
             if (round == 1) Reload();
@@ -82,17 +71,16 @@ public class TransportTests : HostTest
     [Fact]
     public void InspectorCommentIsKeptPerSave()
     {
-        var machine = Host.World.OfType<Machine>().First();
+        var machine = One<Machine>();
         ClickEntity(machine);
         Click(CommentBox(Ui)!);
         TypeText("check belts: 2");
         Reload();
-        ClickEntity(Host.World.OfType<Machine>().First());
+        ClickEntity(One<Machine>());
         Assert.Equal("check belts: 2", CommentBox(Ui)!.value);
 
-        Host.Unload();
-        Host = Example.GameHost.Load(ModDir, "Other " + SaveName);
-        ClickEntity(Host.World.OfType<Machine>().First());
+        Reload("Other " + SaveName);
+        ClickEntity(One<Machine>());
         Assert.Equal("", CommentBox(Ui)!.value);
     }
 }

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Mafi.Unity.UiToolkit.Component;
-using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
@@ -11,9 +9,6 @@ namespace BoostPP.Tests;
 /// <summary>Opens the Boost Manager from the HUD button as the player does.</summary>
 public abstract class ManagerTest : HostTest
 {
-    private static VisualElement? HudButton(VisualElement e) =>
-        UiComponent.OfElement(e) is ButtonIconGlow ? e : e.Children().Select(HudButton).FirstOrDefault(b => b != null);
-
     protected bool WindowOpen => Find(Ui, "Boost Manager") != null;
 
     /// <summary>The first shown text field holding the value.</summary>
@@ -32,8 +27,7 @@ public abstract class ManagerTest : HostTest
 
     protected void OpenManager()
     {
-        if (HudButton(Ui) == null) Host.Run(3f);
-        Click(HudButton(Ui)!);
+        ClickHudButton();
         Assert.True(WindowOpen);
     }
 }
@@ -41,7 +35,7 @@ public abstract class ManagerTest : HostTest
 public class WindowTests : ManagerTest
 {
     [Fact]
-    public void HudButtonOpensEscapeClosesAndPinnedWindowStays()
+    public void HudButtonOpensEscapeAndItsOwnButtonsCloseAndPinnedWindowStays()
     {
         OpenManager();
         PressKey(KeyCode.Escape);
@@ -56,19 +50,14 @@ public class WindowTests : ManagerTest
         PressKey(KeyCode.Escape);
         Assert.False(WindowOpen);
         Assert.Empty(Host.Escape.Handlers);
-    }
 
-    [Fact]
-    public void ClosedByItsOwnButtonsTheWindowLeavesNoEscapeHandlerAndOpensAgainWithOneClick()
-    {
-        OpenManager();
-        Click("X");
-        Assert.False(WindowOpen);
-        Assert.Empty(Host.Escape.Handlers);
-        OpenManager();
-        Click("Close");
-        Assert.False(WindowOpen);
-        Assert.Empty(Host.Escape.Handlers);
+        foreach (string close in new[] { "X", "Close" })
+        {
+            OpenManager();
+            Click(close);
+            Assert.False(WindowOpen);
+            Assert.Empty(Host.Escape.Handlers);
+        }
         OpenManager();
     }
 
@@ -78,15 +67,16 @@ public class WindowTests : ManagerTest
         OpenManager();
         VisualElement title = FindUi("Boost Manager"), root = title.parent.parent;
         Rect before = root.worldBound;
-        MoveMouse(title.worldBound.center);
+        Vector2 grip = title.worldBound.center;
+        MoveMouse(grip);
         Input.SetMouseButton(0, true);
         Host.Frame();
-        MoveMouse(title.worldBound.center + new Vector2(-120f, 40f));
+        MoveMouse(new Vector2(grip.x - 120f, grip.y + 40f));
         Host.Frame();
         Input.SetMouseButton(0, false);
         Host.Frame();
         MoveMouse(new Vector2(10f, 10f));
         Host.Frame();
-        Assert.Equal(new Vector2(before.x - 120f, before.y + 40f), root.worldBound.position);
+        Assert.Equal((before.x - 120f, before.y + 40f), (root.worldBound.x, root.worldBound.y));
     }
 }

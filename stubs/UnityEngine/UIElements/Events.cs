@@ -6,23 +6,16 @@ using System.Collections.Generic;
 namespace UnityEngine.UIElements
 {
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public enum PropagationPhase { None, TrickleDown, AtTarget, BubbleUp, DefaultAction }
-
-    public interface IEventHandler { void SendEvent(EventBase e); }
+    public interface IEventHandler { }
 
     public abstract class EventBase
     {
         public IEventHandler target { get; set; }
-        public IEventHandler currentTarget { get; internal set; }
-        public PropagationPhase propagationPhase { get; internal set; }
         public bool bubbles { get; protected set; } = true;
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
-        public bool isImmediatePropagationStopped { get; private set; }
         public bool isDefaultPrevented { get; private set; }
-        public long timestamp { get; } = (long)(Time.time * 1000f);
         public void StopPropagation() => isPropagationStopped = true;
-        public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
         public void PreventDefault() => isDefaultPrevented = true;
 
         /// <summary>Trickle-down callbacks from the root to the target, all callbacks at the target, then
@@ -35,20 +28,16 @@ namespace UnityEngine.UIElements
             for (var el = target.parent; el != null; el = el.parent) path.Add(el);
             if (e.tricklesDown)
                 for (int i = path.Count - 1; i >= 0 && !e.isPropagationStopped; i--)
-                    path[i].Invoke(e, PropagationPhase.TrickleDown, true);
+                    path[i].Invoke(e, true);
             if (!e.isPropagationStopped)
             {
-                target.Invoke(e, PropagationPhase.AtTarget, true);
-                if (!e.isImmediatePropagationStopped) target.Invoke(e, PropagationPhase.AtTarget, false);
+                target.Invoke(e, true);
+                target.Invoke(e, false);
             }
             if (e.bubbles)
                 for (int i = 0; i < path.Count && !e.isPropagationStopped; i++)
-                    path[i].Invoke(e, PropagationPhase.BubbleUp, false);
-            e.currentTarget = target;
-            e.propagationPhase = PropagationPhase.DefaultAction;
+                    path[i].Invoke(e, false);
             if (!e.isDefaultPrevented) target.ExecuteDefaultActionInternal(e);
-            e.currentTarget = null;
-            e.propagationPhase = PropagationPhase.None;
         }
     }
 
@@ -61,12 +50,8 @@ namespace UnityEngine.UIElements
     {
         /// <summary>Panel coordinates, top-left origin.</summary>
         public Vector2 mousePosition { get; set; }
-        public Vector2 localMousePosition => currentTarget is VisualElement v ? mousePosition - v.worldBound.position : mousePosition;
-        public Vector2 mouseDelta { get; set; }
         public int button { get; set; }
         public int pressedButtons { get; set; }
-        public int clickCount { get; set; }
-        public EventModifiers modifiers { get; set; }
     }
 
     public sealed class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
@@ -77,25 +62,16 @@ namespace UnityEngine.UIElements
     public sealed class MouseEnterEvent : MouseEventBase<MouseEnterEvent> { public MouseEnterEvent() { bubbles = false; } }
     public sealed class MouseLeaveEvent : MouseEventBase<MouseLeaveEvent> { public MouseLeaveEvent() { bubbles = false; } }
 
-    public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
-    {
-        public Vector3 position { get; set; }
-        public Vector3 localPosition => currentTarget is VisualElement v ? (Vector3)((Vector2)position - v.worldBound.position) : position;
-        public int button { get; set; }
-        public int clickCount { get; set; }
-    }
-
-    public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
+    public sealed class ClickEvent : EventBase<ClickEvent> { }
 
     public abstract class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
     {
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public static T GetPooled(char c, KeyCode keyCode, EventModifiers modifiers)
+        internal static T GetPooled(char c, KeyCode keyCode)
         {
             var e = GetPooled();
-            e.character = c; e.keyCode = keyCode; e.modifiers = modifiers;
+            e.character = c; e.keyCode = keyCode;
             return e;
         }
     }
@@ -105,35 +81,15 @@ namespace UnityEngine.UIElements
 
     public sealed class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
-        public T previousValue { get; set; }
         public T newValue { get; set; }
-        public static ChangeEvent<T> GetPooled(T previousValue, T newValue)
-        {
-            var e = GetPooled();
-            e.previousValue = previousValue; e.newValue = newValue;
-            return e;
-        }
     }
 
-    public abstract class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
-    {
-        public Focusable relatedTarget { get; set; }
-    }
-
-    public sealed class FocusInEvent : FocusEventBase<FocusInEvent> { }
-    public sealed class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
+    public sealed class FocusInEvent : EventBase<FocusInEvent> { }
+    public sealed class FocusOutEvent : EventBase<FocusOutEvent> { }
 
     public sealed class GeometryChangedEvent : EventBase<GeometryChangedEvent>
     {
         public GeometryChangedEvent() { bubbles = false; tricklesDown = false; }
-        public Rect oldRect { get; set; }
-        public Rect newRect { get; set; }
-        public static GeometryChangedEvent GetPooled(Rect oldRect, Rect newRect)
-        {
-            var e = GetPooled();
-            e.oldRect = oldRect; e.newRect = newRect;
-            return e;
-        }
     }
 
     /// <summary>Holds an element's callbacks; the base of everything that receives events.</summary>
@@ -149,27 +105,16 @@ namespace UnityEngine.UIElements
             m_callbacks.Add((typeof(TEventType), callback, trickle, e => callback((TEventType)e)));
         }
 
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown)
-            where TEventType : EventBase<TEventType>, new()
-            => m_callbacks.RemoveAll(c => c.type == typeof(TEventType) && c.cb.Equals(callback) && c.trickle == (useTrickleDown == TrickleDown.TrickleDown));
-
-        public abstract void SendEvent(EventBase e);
-
         /// <summary>What the element itself does with an event once the callbacks ran and none prevented it.</summary>
         protected virtual void ExecuteDefaultAction(EventBase evt) { }
         internal void ExecuteDefaultActionInternal(EventBase e) => ExecuteDefaultAction(e);
 
-        internal void Invoke(EventBase e, PropagationPhase phase, bool trickle)
+        internal void Invoke(EventBase e, bool trickle)
         {
-            e.currentTarget = this;
-            e.propagationPhase = phase;
             foreach (var c in m_callbacks.ToArray())
-            {
-                if (c.type != e.GetType() || c.trickle != trickle) continue;
                 // As Unity: a throwing callback is logged and the dispatch goes on.
-                try { c.call(e); } catch (Exception ex) { Debug.LogException(ex); }
-                if (e.isImmediatePropagationStopped) return;
-            }
+                if (c.type == e.GetType() && c.trickle == trickle)
+                    try { c.call(e); } catch (Exception ex) { Debug.LogException(ex); }
         }
     }
 }

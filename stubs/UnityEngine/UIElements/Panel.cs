@@ -7,25 +7,23 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         FocusController focusController { get; }
-        VisualElement Pick(Vector2 point);
     }
 
     /// <summary>Stand-in only: a live panel covering the screen; the frame loop feeds it input, runs its
-    /// scheduled items and lays it out. Dispose takes it off.</summary>
-    public sealed class RuntimePanel : IPanel, IDisposable
+    /// scheduled items and lays it out.</summary>
+    public sealed class RuntimePanel : IPanel
     {
         internal static readonly List<RuntimePanel> s_live = new List<RuntimePanel>();
         private readonly Dictionary<VisualElement, float> m_intrinsic = new Dictionary<VisualElement, float>();
-        private readonly List<(VisualElement el, Rect old)> m_changed = new List<(VisualElement, Rect)>();
+        private readonly List<VisualElement> m_changed = new List<VisualElement>();
         private readonly VisualElement[] m_pressed = new VisualElement[3];
         private List<VisualElement> m_hoverChain = new List<VisualElement>();
         private Vector2 m_lastMouse = new Vector2(float.NaN, float.NaN);
 
         public RuntimePanel()
         {
-            visualTree = new VisualElement { name = "root", pickingMode = PickingMode.Ignore };
+            visualTree = new VisualElement { pickingMode = PickingMode.Ignore };
             focusController = new FocusController();
             visualTree.SetPanel(this);
             s_live.Add(this);
@@ -33,14 +31,13 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; }
-        public void Dispose() { s_live.Remove(this); visualTree.SetPanel(null); }
 
         /// <summary>The topmost shown element with picking mode Position under the point (panel coordinates).</summary>
         public VisualElement Pick(Vector2 point) => PickIn(visualTree, point);
 
         private static VisualElement PickIn(VisualElement e, Vector2 p)
         {
-            if (e.style.display.Or(DisplayStyle.Flex) == DisplayStyle.None) return null;
+            if (!Shown(e)) return null;
             var kids = e.HierarchyChildren;
             for (int i = kids.Count - 1; i >= 0; i--)
                 if (PickIn(kids[i], p) is VisualElement hit) return hit;
@@ -56,19 +53,19 @@ namespace UnityEngine.UIElements
             var target = captured ?? hit ?? visualTree;
             if (pos != m_lastMouse)
             {
-                if (!float.IsNaN(m_lastMouse.x)) SendMouse(MouseMoveEvent.GetPooled(), target, pos, 0, pos - m_lastMouse);
+                if (!float.IsNaN(m_lastMouse.x)) SendMouse(MouseMoveEvent.GetPooled(), target, pos, 0);
                 m_lastMouse = pos;
             }
             UpdateHover(hit, pos);
             foreach (var (key, down) in Input.s_changes)
             {
-                if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse2)
+                if (key >= KeyCode.Mouse0)
                 {
                     int b = key - KeyCode.Mouse0;
                     if (down)
                     {
                         m_pressed[b] = hit;
-                        SendMouse(MouseDownEvent.GetPooled(), target, pos, b, default);
+                        SendMouse(MouseDownEvent.GetPooled(), target, pos, b);
                         // As Unity: a press focuses the nearest focusable element under the mouse, else blurs.
                         var f = hit;
                         while (f != null && !f.focusable) f = f.parent;
@@ -76,20 +73,15 @@ namespace UnityEngine.UIElements
                     }
                     else
                     {
-                        SendMouse(MouseUpEvent.GetPooled(), target, pos, b, default);
-                        if (hit != null && hit == m_pressed[b])
-                        {
-                            var c = ClickEvent.GetPooled();
-                            c.position = pos; c.button = b; c.clickCount = 1;
-                            hit.SendEvent(c);
-                        }
+                        SendMouse(MouseUpEvent.GetPooled(), target, pos, b);
+                        if (hit != null && hit == m_pressed[b]) hit.SendEvent(ClickEvent.GetPooled());
                         m_pressed[b] = null;
                     }
                 }
-                else if (down) KeyTarget().SendEvent(KeyDownEvent.GetPooled(Input.CharOf(key), key, Input.Modifiers));
-                else KeyTarget().SendEvent(KeyUpEvent.GetPooled('\0', key, Input.Modifiers));
+                else if (down) KeyTarget().SendEvent(KeyDownEvent.GetPooled(Input.CharOf(key), key));
+                else KeyTarget().SendEvent(KeyUpEvent.GetPooled('\0', key));
             }
-            foreach (char ch in Input.s_typed) KeyTarget().SendEvent(KeyDownEvent.GetPooled(ch, KeyCode.None, Input.Modifiers));
+            foreach (char ch in Input.s_typed) KeyTarget().SendEvent(KeyDownEvent.GetPooled(ch, KeyCode.None));
         }
 
         private VisualElement KeyTarget() => focusController.m_focused ?? visualTree;
@@ -101,10 +93,9 @@ namespace UnityEngine.UIElements
             return bits;
         }
 
-        private static void SendMouse<T>(T e, VisualElement target, Vector2 pos, int button, Vector2 delta) where T : MouseEventBase<T>, new()
+        private static void SendMouse<T>(T e, VisualElement target, Vector2 pos, int button) where T : MouseEventBase<T>, new()
         {
-            e.mousePosition = pos; e.button = button; e.mouseDelta = delta;
-            e.pressedButtons = PressedButtons(); e.modifiers = Input.Modifiers;
+            e.mousePosition = pos; e.button = button; e.pressedButtons = PressedButtons();
             target.SendEvent(e);
         }
 
@@ -115,10 +106,10 @@ namespace UnityEngine.UIElements
             var chain = new List<VisualElement>();
             for (var e = hit; e != null; e = e.parent) chain.Add(e);
             var old = m_hoverChain.Count > 0 ? m_hoverChain[0] : null;
-            if (old != hit && old != null) SendMouse(MouseOutEvent.GetPooled(), old, pos, 0, default);
-            foreach (var e in m_hoverChain) if (!chain.Contains(e)) SendMouse(MouseLeaveEvent.GetPooled(), e, pos, 0, default);
-            if (old != hit && hit != null) SendMouse(MouseOverEvent.GetPooled(), hit, pos, 0, default);
-            foreach (var e in chain) if (!m_hoverChain.Contains(e)) SendMouse(MouseEnterEvent.GetPooled(), e, pos, 0, default);
+            if (old != hit && old != null) SendMouse(MouseOutEvent.GetPooled(), old, pos, 0);
+            foreach (var e in m_hoverChain) if (!chain.Contains(e)) SendMouse(MouseLeaveEvent.GetPooled(), e, pos, 0);
+            if (old != hit && hit != null) SendMouse(MouseOverEvent.GetPooled(), hit, pos, 0);
+            foreach (var e in chain) if (!m_hoverChain.Contains(e)) SendMouse(MouseEnterEvent.GetPooled(), e, pos, 0);
             m_hoverChain = chain;
         }
 
@@ -128,38 +119,32 @@ namespace UnityEngine.UIElements
             m_intrinsic.Clear();
             m_changed.Clear();
             Arrange(visualTree, 0f, 0f, Screen.width, Screen.height, Screen.height);
-            foreach (var (el, old) in m_changed.ToArray()) el.SendEvent(GeometryChangedEvent.GetPooled(old, el.worldBound));
+            foreach (var el in m_changed.ToArray()) el.SendEvent(GeometryChangedEvent.GetPooled());
         }
 
-        private static bool Set(StyleLength s) => s.keyword == StyleKeyword.Undefined;
         /// <summary>A length in pixels (a percent of the basis), or the fallback when unset, auto or a percent of an unknown basis.</summary>
         private static float Len(StyleLength s, float basis, float fallback) =>
-            !Set(s) ? fallback : s.value.unit == LengthUnit.Pixel ? s.value.value : float.IsNaN(basis) ? fallback : basis * s.value.value / 100f;
-        private static float Num(StyleFloat s, float fallback) => s.keyword == StyleKeyword.Undefined ? s.value : fallback;
-        private static bool IsRow(VisualElement e) => e.style.flexDirection.Or(FlexDirection.Column) is FlexDirection.Row or FlexDirection.RowReverse;
+            !s.IsSet ? fallback : s.value.unit == LengthUnit.Pixel ? s.value.value : float.IsNaN(basis) ? fallback : basis * s.value.value / 100f;
+        private static float Num(StyleFloat s, float fallback) => s.IsSet ? s.value : fallback;
+        private static bool IsRow(VisualElement e) => e.style.flexDirection.Or(FlexDirection.Column) == FlexDirection.Row;
         private static bool Shown(VisualElement e) => e.style.display.Or(DisplayStyle.Flex) != DisplayStyle.None;
         private static bool Absolute(VisualElement e) => e.style.position.Or(Position.Relative) == Position.Absolute;
         private static float EdgeH(VisualElement e, float b) => Len(e.style.paddingLeft, b, 0) + Len(e.style.paddingRight, b, 0) + Num(e.style.borderLeftWidth, 0) + Num(e.style.borderRightWidth, 0);
         private static float EdgeV(VisualElement e, float b) => Len(e.style.paddingTop, b, 0) + Len(e.style.paddingBottom, b, 0) + Num(e.style.borderTopWidth, 0) + Num(e.style.borderBottomWidth, 0);
-        private static float ClampW(VisualElement e, float w, float b) => Math.Max(Len(e.style.minWidth, b, 0), Math.Min(w, Len(e.style.maxWidth, b, float.MaxValue)));
+        private static float ClampW(VisualElement e, float w, float b) => Math.Max(Len(e.style.minWidth, b, 0), w);
         private static float ClampH(VisualElement e, float h, float b) => Math.Max(Len(e.style.minHeight, b, 0), Math.Min(h, Len(e.style.maxHeight, b, float.MaxValue)));
 
         private static float FontSize(VisualElement e)
         {
-            for (; e != null; e = e.parent) if (Set(e.style.fontSize)) return e.style.fontSize.value.value;
+            for (; e != null; e = e.parent) if (e.style.fontSize.IsSet) return e.style.fontSize.value.value;
             return 14f;
         }
 
-        /// <summary>Text metrics: 0.55 em per character of the longest line, 1.3 em per line.</summary>
+        /// <summary>The size of the element's text (a text field shows its placeholder while empty).</summary>
         private static Vector2 TextSize(VisualElement e)
         {
             string text = e is TextElement t ? t.text : e is TextField f ? (f.value.Length > 0 ? f.value : f.textEdition.placeholder) : null;
-            if (text == null) return default;
-            var lines = text.Split('\n');
-            int longest = 0;
-            foreach (var l in lines) longest = Math.Max(longest, l.Length);
-            float em = FontSize(e);
-            return new Vector2(longest * em * 0.55f, lines.Length * em * 1.3f);
+            return text == null ? default : GUIStyle.TextSize(text, FontSize(e));
         }
 
         /// <summary>The width an element takes for its content (its explicit pixel width when set).</summary>
@@ -216,13 +201,12 @@ namespace UnityEngine.UIElements
                 if (grow > 0 || free < 0) free = 0;
                 var justify = e.style.justifyContent.Or(Justify.FlexStart);
                 float px = cx + (justify == Justify.Center ? free / 2 : justify == Justify.FlexEnd ? free : 0);
-                float gap = justify == Justify.SpaceBetween && flow.Count > 1 ? free / (flow.Count - 1) : 0;
                 for (int i = 0; i < flow.Count; i++)
                 {
                     var c = flow[i];
                     float ml = Len(c.style.marginLeft, cw, 0), mt = Len(c.style.marginTop, cw, 0), mb = Len(c.style.marginBottom, cw, 0);
                     float ch = Arrange(c, px + ml, cy + mt, widths[i], float.NaN, innerH);
-                    px += ml + widths[i] + Len(c.style.marginRight, cw, 0) + gap;
+                    px += ml + widths[i] + Len(c.style.marginRight, cw, 0);
                     contentH = Math.Max(contentH, mt + ch + mb);
                 }
             }
@@ -235,8 +219,8 @@ namespace UnityEngine.UIElements
                     var align = c.style.alignSelf.Or(Align.Auto);
                     if (align == Align.Auto) align = e.style.alignItems.Or(Align.Stretch);
                     float room = cw - ml - mr;
-                    float cwid = ClampW(c, Set(c.style.width) ? Len(c.style.width, cw, Math.Min(Intrinsic(c), room)) : align == Align.Stretch ? room : Math.Min(Intrinsic(c), room), cw);
-                    float left = align == Align.Center ? cx + (cw - cwid) / 2 : align == Align.FlexEnd ? cx + cw - mr - cwid : cx + ml;
+                    float cwid = ClampW(c, c.style.width.IsSet ? Len(c.style.width, cw, Math.Min(Intrinsic(c), room)) : align == Align.Stretch ? room : Math.Min(Intrinsic(c), room), cw);
+                    float left = align == Align.Center ? cx + (cw - cwid) / 2 : cx + ml;
                     py += Len(c.style.marginTop, cw, 0);
                     py += Arrange(c, left, py, cwid, float.NaN, innerH) + Len(c.style.marginBottom, cw, 0);
                 }
@@ -269,9 +253,7 @@ namespace UnityEngine.UIElements
         private void Place(VisualElement e, Rect r, Rect old)
         {
             e.m_world = r;
-            var p = e.parent?.m_world ?? default;
-            e.m_layout = new Rect(r.x - p.x, r.y - p.y, r.width, r.height);
-            if (r != old) m_changed.Add((e, old));
+            if (r != old) m_changed.Add(e);
         }
     }
 }

@@ -7,36 +7,27 @@ namespace UnityEngine.UIElements
 {
     public abstract class Focusable : CallbackEventHandler
     {
-        public virtual bool focusable { get; set; }
-        public abstract FocusController focusController { get; }
-        public abstract void Focus();
-        public abstract void Blur();
+        public bool focusable { get; set; }
     }
 
     public class VisualElement : Focusable, IResolvedStyle, IVisualElementScheduler
     {
         private readonly List<VisualElement> m_children = new List<VisualElement>();
         private IPanel m_panel;
-        internal Rect m_world, m_layout;
+        internal Rect m_world;
 
-        public string name { get; set; }
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; }
-        public IStyle style { get; } = new InlineStyle();
+        public InlineStyle style { get; } = new InlineStyle();
         public IResolvedStyle resolvedStyle => this;
-        /// <summary>Set by the panel's layout pass: in panel coordinates (top-left origin) and relative to the parent.</summary>
+        /// <summary>Set by the panel's layout pass, in panel coordinates (top-left origin).</summary>
         public Rect worldBound => m_world;
-        public Rect layout => m_layout;
         public IPanel panel => m_panel;
         public VisualElement parent { get; private set; }
         public virtual VisualElement contentContainer => this;
         public IVisualElementScheduler schedule => this;
-        public override FocusController focusController => m_panel?.focusController;
 
         float IResolvedStyle.width => m_world.width;
-        float IResolvedStyle.height => m_world.height;
-        float IResolvedStyle.left => m_layout.x;
-        float IResolvedStyle.top => m_layout.y;
         DisplayStyle IResolvedStyle.display => style.display.Or(DisplayStyle.Flex);
 
         // ---- the tree (logical children live in contentContainer) ----
@@ -63,7 +54,6 @@ namespace UnityEngine.UIElements
             if (child?.parent != contentContainer) throw new ArgumentException("This VisualElement is not my child");
             child.RemoveFromHierarchy();
         }
-        public void RemoveAt(int index) => Remove(this[index]);
         public void Clear() { foreach (var c in Children()) c.RemoveFromHierarchy(); }
         public void RemoveFromHierarchy()
         {
@@ -91,7 +81,7 @@ namespace UnityEngine.UIElements
 
         // ---- events and focus ----
         /// <summary>As Unity: only an element on a panel receives events.</summary>
-        public override void SendEvent(EventBase e)
+        public void SendEvent(EventBase e)
         {
             if (e == null || m_panel == null) return;
             e.target ??= this;
@@ -101,23 +91,21 @@ namespace UnityEngine.UIElements
         /// <summary>Shown when neither it nor an ancestor has display None.</summary>
         internal bool IsDisplayed()
         {
-            for (var e = this; e != null; e = e.parent) if (e.style.display.Or(DisplayStyle.Flex) == DisplayStyle.None) return false;
+            for (var e = this; e != null; e = e.parent) if (e.resolvedStyle.display == DisplayStyle.None) return false;
             return true;
         }
 
-        public override void Focus()
+        public void Focus()
         {
             if (m_panel != null && focusable && IsDisplayed()) m_panel.focusController.SwitchFocus(this);
         }
 
-        public override void Blur()
+        public void Blur()
         {
             if (m_panel != null && m_panel.focusController.focusedElement == this) m_panel.focusController.SwitchFocus(null);
         }
 
         IVisualElementScheduledItem IVisualElementScheduler.Execute(Action timerUpdateEvent) => new ScheduledItem(this, timerUpdateEvent);
-
-        public override string ToString() => GetType().Name + (name != null ? " " + name : "");
     }
 
     public class FocusController
@@ -130,20 +118,19 @@ namespace UnityEngine.UIElements
         {
             var old = m_focused;
             if (old == to) return;
-            if (old != null) { var e = FocusOutEvent.GetPooled(); e.relatedTarget = to; old.SendEvent(e); }
+            old?.SendEvent(FocusOutEvent.GetPooled());
             m_focused = to;
-            if (to != null) { var e = FocusInEvent.GetPooled(); e.relatedTarget = old; to.SendEvent(e); }
+            to?.SendEvent(FocusInEvent.GetPooled());
         }
     }
 
     public class TextElement : VisualElement
     {
-        public virtual string text { get; set; } = "";
+        public string text { get; set; } = "";
     }
 
     public class Label : TextElement
     {
-        public Label() { }
         public Label(string text) { this.text = text; }
     }
 
@@ -163,7 +150,6 @@ namespace UnityEngine.UIElements
 
         public TextField() { focusable = true; }
         public ITextEdition textEdition { get; } = new Edition();
-        public string text => m_value;
 
         /// <summary>Setting a different value sends a ChangeEvent&lt;string&gt;.</summary>
         public string value
@@ -173,7 +159,10 @@ namespace UnityEngine.UIElements
             {
                 string prev = m_value;
                 SetValueWithoutNotify(value);
-                if (prev != m_value) SendEvent(ChangeEvent<string>.GetPooled(prev, m_value));
+                if (prev == m_value) return;
+                var e = ChangeEvent<string>.GetPooled();
+                e.newValue = m_value;
+                SendEvent(e);
             }
         }
 
@@ -201,8 +190,8 @@ namespace UnityEngine.UIElements
         private readonly VisualElement m_content;
         public ScrollView()
         {
-            contentViewport = new VisualElement { name = "unity-content-viewport" };
-            m_content = new VisualElement { name = "unity-content-container" };
+            contentViewport = new VisualElement();
+            m_content = new VisualElement();
             HierarchyInsert(0, contentViewport);
             contentViewport.HierarchyInsert(0, m_content);
         }
@@ -217,10 +206,6 @@ namespace UnityEngine.UIElements
 
     public interface IVisualElementScheduledItem
     {
-        VisualElement element { get; }
-        bool isActive { get; }
-        void Resume();
-        void Pause();
         IVisualElementScheduledItem Every(long intervalMs);
     }
 
@@ -229,14 +214,11 @@ namespace UnityEngine.UIElements
     {
         internal static readonly List<ScheduledItem> s_items = new List<ScheduledItem>();
         private static long Now => (long)(Time.time * 1000f);
+        private readonly VisualElement m_element;
         private readonly Action m_action;
-        private long m_next, m_interval;
+        private long m_next = Now, m_interval;
 
-        public ScheduledItem(VisualElement element, Action action) { this.element = element; m_action = action; Resume(); }
-        public VisualElement element { get; }
-        public bool isActive => s_items.Contains(this);
-        public void Resume() { m_next = Now; if (!isActive) s_items.Add(this); }
-        public void Pause() => s_items.Remove(this);
+        public ScheduledItem(VisualElement element, Action action) { m_element = element; m_action = action; s_items.Add(this); }
         public IVisualElementScheduledItem Every(long intervalMs) { m_interval = intervalMs; return this; }
 
         /// <summary>Runs the due items once; a one-shot item ends after running, a repeating one is due again after its interval.</summary>
@@ -245,8 +227,8 @@ namespace UnityEngine.UIElements
             long now = Now;
             foreach (var item in s_items.ToArray())
             {
-                if (item.element.panel == null || now < item.m_next || !item.isActive) continue;
-                if (item.m_interval > 0) item.m_next = now + item.m_interval; else item.Pause();
+                if (item.m_element.panel == null || now < item.m_next) continue;
+                if (item.m_interval > 0) item.m_next = now + item.m_interval; else s_items.Remove(item);
                 try { item.m_action(); } catch (Exception e) { Debug.LogException(e); }
             }
         }
@@ -256,20 +238,7 @@ namespace UnityEngine.UIElements
     public static class MouseCaptureController
     {
         internal static VisualElement s_captured;
-        public static bool HasMouseCapture(this IEventHandler handler) => s_captured == handler;
         public static void CaptureMouse(this IEventHandler handler) { if (handler is VisualElement v && v.panel != null) s_captured = v; }
         public static void ReleaseMouse(this IEventHandler handler) { if (s_captured == handler) s_captured = null; }
-    }
-
-    public static class UQueryExtensions
-    {
-        /// <summary>The first element of type T (this one included, then depth first) with the name, if given.</summary>
-        public static T Q<T>(this VisualElement e, string name = null) where T : VisualElement
-        {
-            if (e is T t && (name == null || e.name == name)) return t;
-            foreach (var c in e.HierarchyChildren)
-                if (c.Q<T>(name) is T found) return found;
-            return null;
-        }
     }
 }
