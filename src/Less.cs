@@ -79,7 +79,7 @@ public static class BoostManager {
     /// </summary>
     private static readonly Dictionary<int, float> s_officeAccumulators = new();
     private static readonly Dictionary<int, float> s_wasteAccumulators = new();
-    private static readonly string BaseConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Captain of Industry", "Mods", "boost-plus-plus", "Saved Settings");
+    internal static readonly string BaseConfigDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Captain of Industry", "Mods", "boost-plus-plus", "Saved Settings");
     // Per-save file; re-pointed by SetSaveName once the save is known (loaded before any game starts).
     private static string ConfigDir = BaseConfigDir;
     /// <summary>

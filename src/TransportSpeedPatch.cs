@@ -99,9 +99,6 @@ public static class TransportSpeedPatch
 /// </summary>
 internal sealed class BoostMultiplierStore
 {
-    private static readonly string BaseConfigDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "Captain of Industry", "Mods", "boost-plus-plus", "Saved Settings");
     private readonly string m_fileName;
     private string? m_filePath;
     private int m_batchDepth;
@@ -130,10 +127,10 @@ internal sealed class BoostMultiplierStore
     {
         try {
             string folder = SanitizeFolderName(gameName);
-            string saveDir = Path.Combine(BaseConfigDir, folder);
+            string saveDir = Path.Combine(BoostManager.BaseConfigDir, folder);
             if (folder.Length > 0) {
                 // The base folder's file moves into the first save folder that has none.
-                string oldFile = Path.Combine(BaseConfigDir, m_fileName);
+                string oldFile = Path.Combine(BoostManager.BaseConfigDir, m_fileName);
                 string newFile = Path.Combine(saveDir, m_fileName);
                 if (File.Exists(oldFile) && !File.Exists(newFile)) {
                     Directory.CreateDirectory(saveDir);

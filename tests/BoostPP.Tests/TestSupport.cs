@@ -31,7 +31,7 @@ internal static class TestSupport
 
     public static string NewModDir() => Path.Combine(Root, "mod-" + Guid.NewGuid().ToString("N"));
 
-    public static string SaveDir(string saveName) => Path.Combine(Root, "config", "Captain of Industry", "Mods", "boost-plus-plus", "Saved Settings", saveName);
+    public static string SaveDir(string saveName) => Path.Combine(BoostManager.BaseConfigDir, saveName);
 }
 
 /// <summary>Loads the mod in a fresh world for each test and unloads it afterwards.</summary>
