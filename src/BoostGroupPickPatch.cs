@@ -79,7 +79,7 @@ namespace BoostPP
                 if (!ok || ent == null) return;
                 if (!IsBoostable(ent))
                 {
-                    SetFeedback("Not a boostable entity");
+                    SetFeedback(ModTranslation.Get("Not a boostable entity"));
                     return;
                 }
                 BoostGroup g = BoostGroupStore.GetGroup(PickGroupId);
@@ -92,13 +92,13 @@ namespace BoostPP
                 {
                     BoostGroupStore.RemoveMember(g.Id, id);
                     BoostHighlighter.RemoveOne(id);
-                    SetFeedback("Removed from " + g.Name);
+                    SetFeedback(ModTranslation.GetFmt("Removed from {0}", g.Name));
                 }
                 else
                 {
                     BoostGroupStore.AddMember(g.Id, id);
                     BoostHighlighter.HighlightEntity(id, ent, BoostHighlighter.PickYellow);
-                    SetFeedback("Added to " + g.Name);
+                    SetFeedback(ModTranslation.GetFmt("Added to {0}", g.Name));
                 }
             }
             catch (Exception) { }

@@ -30,6 +30,18 @@ namespace BoostPP
             new ColorRgba(207, 95, 159, 165),  // magenta
             new ColorRgba(207, 199, 95, 165),  // yellow
             new ColorRgba(160, 130, 210, 165), // purple
+            new ColorRgba(75, 200, 185, 165),  // teal
+            new ColorRgba(210, 90, 90, 165),   // red
+            new ColorRgba(90, 200, 220, 165),  // cyan
+            new ColorRgba(165, 210, 85, 165),  // lime
+            new ColorRgba(235, 110, 85, 165),  // coral
+            new ColorRgba(95, 95, 215, 165),   // indigo
+            new ColorRgba(105, 215, 165, 165), // mint
+            new ColorRgba(235, 195, 65, 165),  // gold
+            new ColorRgba(115, 175, 235, 165), // sky blue
+            new ColorRgba(185, 155, 225, 165), // lavender
+            new ColorRgba(215, 95, 125, 165),  // rose
+            new ColorRgba(215, 215, 210, 165), // light grey
         };
 
         /// <summary>
@@ -77,7 +89,7 @@ namespace BoostPP
 
         public static ColorRgba GroupColor(int colorIndex)
         {
-            // The double modulo keeps negative indexes in range: -1 gives 5 and 7 gives 1.
+            // The double modulo keeps negative indexes in range: -1 gives 17 and 18 gives 0.
             return GroupColors[((colorIndex % GroupColors.Length) + GroupColors.Length) % GroupColors.Length];
         }
 

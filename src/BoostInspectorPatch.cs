@@ -764,7 +764,7 @@ namespace BoostPP
                 // The ore-sorter readout shows the adjusted sorting gain above 100, which can
                 // differ from the slider value.
                 int sortingBoost = BoostManager.GetOreSorterAdjustedPct(state.CurrentPct) - 100;
-                state.SortingBoostLabel.Value(Loc($"Sorting boost: +{sortingBoost}%"));
+                state.SortingBoostLabel.Value(Loc(ModTranslation.GetFmt("Sorting boost: +{0}%", sortingBoost)));
             }
 
             if (state.InventoryBoostLabel != null)
@@ -779,7 +779,7 @@ namespace BoostPP
                     // The bonus depends on the belt's product spacing as well as the boost
                     // percent.
                     int inventoryBonusPct = BeltInventoryPatch.GetActualBonusPct(state.CurrentPct, productSpacingWaypoints);
-                    state.InventoryBoostLabel.Value(Loc($"+{inventoryBonusPct}% inventory"));
+                    state.InventoryBoostLabel.Value(Loc(ModTranslation.GetFmt("+{0}% inventory", inventoryBonusPct)));
                 }
                 else
                 {

@@ -80,10 +80,35 @@ public sealed class BoostPPMod : IMod, IDisposable
         if (File.Exists(configPath))
             return;
 
-        // Only maxBoostPercent is written here, so every other key is absent from a freshly
-        // generated file.
+        // Every key that RegisterPrototypes reads is written, in the order it reads them, each at
+        // the default of its property: a missing key would stop every later read.
         File.WriteAllText(configPath,
-            "{\n    \"maxBoostPercent\": { \"default\": 260, \"is_integer\": true, \"description\": \"Maximum boost percentage allowed (100-1000)\", \"min\": 100, \"max\": 1000 }\n}");
+            "{\n"
+            + "    \"maxBoostPercent\": { \"default\": 260, \"is_integer\": true, \"description\": \"Maximum boost percentage allowed (100-1000)\", \"min\": 100, \"max\": 1000 },\n"
+            + "    \"workerScaling\": { \"default\": 285, \"is_integer\": true, \"description\": \"Worker cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"energyScaling\": { \"default\": 330, \"is_integer\": true, \"description\": \"Energy cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"maintenanceScaling\": { \"default\": 300, \"is_integer\": true, \"description\": \"Maintenance cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"transportEnergyScaling\": { \"default\": 385, \"is_integer\": true, \"description\": \"Belt and pipe energy cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"computingScaling\": { \"default\": 185, \"is_integer\": true, \"description\": \"Computing cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"officeMaxBoostPercent\": { \"default\": 260, \"is_integer\": true, \"description\": \"Office maximum boost percentage (100-1000)\", \"min\": 100, \"max\": 1000 },\n"
+            + "    \"officeComputingScaling\": { \"default\": 80, \"is_integer\": true, \"description\": \"Office computing cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"officeWorkerScaling\": { \"default\": 220, \"is_integer\": true, \"description\": \"Office worker cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"officeEnergyScaling\": { \"default\": 260, \"is_integer\": true, \"description\": \"Office energy cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"officeMaintenanceScaling\": { \"default\": 200, \"is_integer\": true, \"description\": \"Office maintenance cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"officeFocusScaling\": { \"default\": 120, \"is_integer\": true, \"description\": \"Office focus output scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"oreSorterMaxBoostPercent\": { \"default\": 260, \"is_integer\": true, \"description\": \"Ore sorter maximum boost percentage (100-1000)\", \"min\": 100, \"max\": 1000 },\n"
+            + "    \"oreSorterWorkerScaling\": { \"default\": 285, \"is_integer\": true, \"description\": \"Ore sorter worker cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"oreSorterEnergyScaling\": { \"default\": 330, \"is_integer\": true, \"description\": \"Ore sorter energy cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"oreSorterMaintenanceScaling\": { \"default\": 300, \"is_integer\": true, \"description\": \"Ore sorter maintenance cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"oreSorterCapacityMultiplier\": { \"default\": 100, \"is_integer\": true, \"description\": \"Ore sorter capacity multiplier % (100-500), overridden by the T2 key\", \"min\": 100, \"max\": 500 },\n"
+            + "    \"oreSorterCapacityMultiplierT1\": { \"default\": 100, \"is_integer\": true, \"description\": \"Small ore sorter capacity multiplier % (100-500)\", \"min\": 100, \"max\": 500 },\n"
+            + "    \"oreSorterCapacityMultiplierT2\": { \"default\": 100, \"is_integer\": true, \"description\": \"Large ore sorter capacity multiplier % (100-500)\", \"min\": 100, \"max\": 500 },\n"
+            + "    \"oreSorterSortingSpeedBonus\": { \"default\": 50, \"is_integer\": true, \"description\": \"Ore sorter sorting speed bonus % (50-500)\", \"min\": 50, \"max\": 500 },\n"
+            + "    \"beltInventoryBonus\": { \"default\": 100, \"is_integer\": true, \"description\": \"Boosted belt inventory bonus % (0-100)\", \"min\": 0, \"max\": 100 },\n"
+            + "    \"wasteMaxBoostPercent\": { \"default\": 260, \"is_integer\": true, \"description\": \"Waste sorter maximum boost percentage (100-1000)\", \"min\": 100, \"max\": 1000 },\n"
+            + "    \"wasteWorkerScaling\": { \"default\": 285, \"is_integer\": true, \"description\": \"Waste sorter worker cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"wasteEnergyScaling\": { \"default\": 330, \"is_integer\": true, \"description\": \"Waste sorter energy cost scaling % of a boost\", \"min\": 0, \"max\": 400 },\n"
+            + "    \"wasteMaintenanceScaling\": { \"default\": 300, \"is_integer\": true, \"description\": \"Waste sorter maintenance cost scaling % of a boost\", \"min\": 0, \"max\": 400 }\n}");
     }
 
     public void RegisterPrototypes(ProtoRegistrator registrator)
@@ -121,7 +146,7 @@ public sealed class BoostPPMod : IMod, IDisposable
             TransportEnergyScaling = JsonConfig.GetInt("transportEnergyScaling");
 
             int computingScaling = JsonConfig.GetInt("computingScaling");
-            if (computingScaling > 0)
+            if (computingScaling >= 0)
                 ComputingScaling = computingScaling;
 
             int officeMaxBoost = JsonConfig.GetInt("officeMaxBoostPercent");
@@ -129,7 +154,7 @@ public sealed class BoostPPMod : IMod, IDisposable
                 OfficeMaxBoostPercent = officeMaxBoost;
 
             int officeComputing = JsonConfig.GetInt("officeComputingScaling");
-            if (officeComputing > 0)
+            if (officeComputing >= 0)
                 OfficeComputingScaling = officeComputing;
 
             OfficeWorkerScaling = JsonConfig.GetInt("officeWorkerScaling");

@@ -78,13 +78,15 @@ public static class TransportSpeedPatch
     }
 
     /// <summary>
-    /// Recomputes the live speed (the postfix applies the stored multiplier) and registers a belt's
+    /// Recomputes the live speed (the postfix applies the stored multiplier) and the power
+    /// consumption, so the consumer's demand follows the boost at once, and registers a belt's
     /// trajectory so its MaxProducts follows the boost without its inspector having been opened.
     /// </summary>
     private static void ApplyToTransport(Transport transport)
     {
         try {
             s_updateSpeed?.Invoke(transport, null);
+            typeof(Transport).GetMethod("updatePowerConsumption", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(transport, null);
             if (BeltInventoryPatch.IsBelt(transport)) BeltInventoryPatch.RegisterTrajectory(transport);
         }
         catch (Exception) { }

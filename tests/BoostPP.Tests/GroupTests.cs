@@ -22,14 +22,21 @@ public class GroupTests : ManagerTest
         Host.Run(0.5f);
         Assert.NotNull(FindUi("Ores"));
 
+        // The 8th swatch (second row of six): the member is highlighted in the swatch's colour.
+        BoostGroupStore.AddMember(2, 1);
+        Click("Color");
+        VisualElement swatch = FindUi("Choose group color").parent[2][1];
+        Color c = swatch.style.backgroundColor.value;
+        Click(swatch);
+        Assert.Null(Find(Ui, "Choose group color"));
+        var (entity, color) = Assert.Single(Host.Rendering.Highlights.Values);
+        Assert.Equal((Host.World[0], Mathf.RoundToInt(c.r * 255), Mathf.RoundToInt(c.g * 255), Mathf.RoundToInt(c.b * 255)),
+            (entity, (int)color.R, (int)color.G, (int)color.B));
+
         Click("Unlocked");
         Assert.NotNull(FindUi("[L]"));
         Assert.NotNull(FindUi("This group is LOCKED — unlock it to add entities."));
         Assert.Null(Find(Ui, "Click to select"));
-
-        Click("Color");
-        Click(FindUi("Choose group color").parent[1][4]);
-        Assert.Null(Find(Ui, "Choose group color"));
 
         Click("Group 1");
         Click("Delete Group");
@@ -41,7 +48,7 @@ public class GroupTests : ManagerTest
         Assert.NotNull(FindUi("[L]"));
         Assert.Null(Find(Ui, "Group 1"));
         var g = Assert.Single(BoostGroupStore.Groups);
-        Assert.Equal((2, "Ores", true, 4), (g.Id, g.Name, g.Locked, g.ColorIndex));
+        Assert.Equal((2, "Ores", true, 7), (g.Id, g.Name, g.Locked, g.ColorIndex));
         Click("+ New Group");
         Assert.Equal(3, BoostGroupStore.Selected.Id);
         Assert.NotNull(FindUi("Group 2"));

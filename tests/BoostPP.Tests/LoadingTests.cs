@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BoostPP.Example;
 using Xunit;
 
@@ -44,7 +45,9 @@ public class LoadingTests
         string modDir = TestSupport.NewModDir();
         var host = GameHost.Load(modDir, "Loading");
         string config = Path.Combine(modDir, "config.json");
-        Assert.Contains("\"maxBoostPercent\"", File.ReadAllText(config));
+        // Every key the mod reads, in its order, at its default.
+        Assert.Equal(TestConfig.Keys.Select(k => $"{k.Key}={k.Default}"),
+            Regex.Matches(File.ReadAllText(config), "\"(\\w+)\": \\{ \"default\": (\\d+)").Select(m => $"{m.Groups[1]}={m.Groups[2]}"));
         AssertSettings();
         host.Unload();
 
@@ -66,7 +69,7 @@ public class LoadingTests
         Load();
         var taken = Unchecked.Select((k, i) => (k, i % 2 == 0 ? 0 : -50)).ToArray();
         Load(taken.Select(t => (t.k, (int?)t.Item2)).Concat(new (string, int?)[] {
-            ("maxBoostPercent", 99), ("computingScaling", 0), ("officeMaxBoostPercent", 99), ("officeComputingScaling", 0),
+            ("maxBoostPercent", 99), ("computingScaling", -1), ("officeMaxBoostPercent", 99), ("officeComputingScaling", -1),
             ("officeFocusScaling", -1), ("oreSorterMaxBoostPercent", 99), ("oreSorterCapacityMultiplier", 99),
             ("oreSorterCapacityMultiplierT1", 99), ("oreSorterCapacityMultiplierT2", 99), ("oreSorterSortingSpeedBonus", 49),
             ("beltInventoryBonus", -1), ("wasteMaxBoostPercent", 99) }).ToArray());
@@ -87,11 +90,11 @@ public class LoadingTests
             ("beltInventoryBonus", 0), ("wasteMaxBoostPercent", 1000));
 
         // Each lower bound differs from the value just loaded, so a refused bound would show.
-        Load(("maxBoostPercent", 100), ("computingScaling", 1), ("officeMaxBoostPercent", 100), ("officeComputingScaling", 1),
+        Load(("maxBoostPercent", 100), ("computingScaling", 0), ("officeMaxBoostPercent", 100), ("officeComputingScaling", 0),
             ("officeFocusScaling", 0), ("oreSorterMaxBoostPercent", 100), ("oreSorterCapacityMultiplier", 300),
             ("oreSorterCapacityMultiplierT2", 99), ("wasteMaxBoostPercent", 100));
-        AssertSettings(("maxBoostPercent", 100), ("computingScaling", 1), ("officeMaxBoostPercent", 100),
-            ("officeComputingScaling", 1), ("officeFocusScaling", 0), ("oreSorterMaxBoostPercent", 100),
+        AssertSettings(("maxBoostPercent", 100), ("computingScaling", 0), ("officeMaxBoostPercent", 100),
+            ("officeComputingScaling", 0), ("officeFocusScaling", 0), ("oreSorterMaxBoostPercent", 100),
             ("oreSorterCapacityMultiplierT2", 300), ("wasteMaxBoostPercent", 100));
     }
 

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using Mafi;
 using Mafi.Localization;
+using UnityEngine;
 using Xunit;
 
 namespace BoostPP.Tests;
@@ -30,20 +32,31 @@ public class LogAndTranslationTests : HostTest
     }
 
     [Fact]
-    public void TranslationFileForTheCurrentLanguageTranslatesTheWindow()
+    public void TranslationFileForTheCurrentLanguageTranslatesWindowInspectorAndPickTexts()
     {
         Directory.CreateDirectory(Path.Combine(ModDir, "translations"));
         File.WriteAllLines(Path.Combine(ModDir, "translations", "de.txt"), new[] {
             "# Boost++ auf Deutsch", "Boost Manager\tBoost-Verwaltung", "Settings\tEinstellungen", "Groups: {0}\tGruppen: {0}",
-            "1. CLICK SAVE SETTINGS BELOW\\n2. SAVE GAME → MAIN MENU → LOAD SAVE\t1. UNTEN SPEICHERN\\n2. SPIEL SPEICHERN UND LADEN" });
+            "1. CLICK SAVE SETTINGS BELOW\\n2. SAVE GAME → MAIN MENU → LOAD SAVE\t1. UNTEN SPEICHERN\\n2. SPIEL SPEICHERN UND LADEN",
+            "Sorting boost: +{0}%\tSortierbonus: +{0}%", "Added to {0}\t{0} ergänzt" });
         LocalizationManager.CurrentLanguage = "de";
         try { Reload(); }
         finally { LocalizationManager.CurrentLanguage = "en"; }
+        ClickEntity(Host.World[3]);
+        Assert.NotNull(FindUi("Sortierbonus: +0%"));
         ClickHudButton();
         Assert.NotNull(FindUi("Boost-Verwaltung"));
         Assert.NotNull(FindUi($"Gruppen: {BoostGroupStore.Groups.Count}"));
         Click("Einstellungen");
         Assert.NotNull(FindUi("1. UNTEN SPEICHERN\n2. SPIEL SPEICHERN UND LADEN"));
         Assert.NotNull(FindUi("Mass Select"));
+
+        Click("Groups");
+        Click("+ New Group");
+        Click("Click to select");
+        ClickEntity(Host.World[0]);
+        Assert.EndsWith($"      {BoostGroupStore.Selected.Name} ergänzt", GUI.Drawn.Last(r => r.Kind == "Label").Text);
+        // The feedback shows for 2.5 s of level time, which a reload starts again.
+        Host.Run(3f);
     }
 }

@@ -19,17 +19,19 @@ public class SettingsTabTests : HostTest
     [Fact]
     public void SaveResetBackupAndRestoreWriteTheConfigAndTheLiveValues()
     {
-        LoadWithConfig(("officeFocusScaling", 150));
+        // The config.json the mod created on this fresh install.
         OpenSettings();
         // The first "Max Boost %" slider (machines) runs 100..1000: the middle of its track is 550.
         Click(FindUi("Max Boost %").parent[1]);
         Assert.NotNull(FindUi("550"));
+        // The office focus slider runs 0..400.
+        Click(FindUi("Focus Output Scaling %").parent[1]);
         Click("SAVE SETTINGS");
         Assert.Contains("\"maxBoostPercent\": { \"default\": 550,", File.ReadAllText(Config));
-        Assert.Equal(550, Saved("maxBoostPercent"));
+        Assert.Equal((550, 200), (Saved("maxBoostPercent"), Saved("officeFocusScaling")));
         Assert.Equal(260, BoostPPMod.MaxBoostPercent);
         Reload();
-        Assert.Equal(550, BoostPPMod.MaxBoostPercent);
+        Assert.Equal((550, 200), (BoostPPMod.MaxBoostPercent, BoostPPMod.OfficeFocusScaling));
 
         OpenSettings();
         Click("Backup Settings");
@@ -39,7 +41,7 @@ public class SettingsTabTests : HostTest
 
         Click("Reset all to Default");
         Click("SAVE SETTINGS");
-        foreach (var (key, def) in TestConfig.Keys.Where(k => k.Key is not ("oreSorterCapacityMultiplier" or "beltInventoryBonus")))
+        foreach (var (key, def) in TestConfig.Keys)
             Assert.Equal(def, Saved(key));
         Assert.Contains("\"officeFocusScaling\": { \"default\": 120,", File.ReadAllText(Config));
 
@@ -47,8 +49,8 @@ public class SettingsTabTests : HostTest
         Assert.NotNull(FindUi("Restored. Save game → Main menu → Load save to apply."));
         Assert.Equal(backup, File.ReadAllText(Config));
         Assert.Equal(550, Saved("maxBoostPercent"));
-        Assert.Equal(150, Saved("officeFocusScaling"));
+        Assert.Equal(200, Saved("officeFocusScaling"));
         Reload();
-        Assert.Equal((550, 150), (BoostPPMod.MaxBoostPercent, BoostPPMod.OfficeFocusScaling));
+        Assert.Equal((550, 200), (BoostPPMod.MaxBoostPercent, BoostPPMod.OfficeFocusScaling));
     }
 }

@@ -43,8 +43,7 @@ public abstract class HostTest : IDisposable
 
     protected HostTest()
     {
-        // The mod's settings are static: every test starts from a config.json of all the defaults.
-        TestConfig.Write(ModDir);
+        // The mod's settings are static: every test starts from the config.json the mod creates, all the defaults.
         Host = GameHost.Load(ModDir, SaveName);
     }
 

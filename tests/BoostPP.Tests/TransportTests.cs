@@ -50,6 +50,10 @@ public class TransportTests : BoostTest
         Assert.Equal(5, Belt.Trajectory.MaxProducts);
         Assert.Equal(46, Deliver(Belt, 100));
         Assert.Equal(29, Belt.PowerRequired.Value);
+
+        // The busy belt's demand follows a boost change at once.
+        BoostFromInspector(Belt, 250);
+        Assert.Equal((81, 81), (Belt.PowerRequired.Value, Belt.ElectricityConsumer.PowerDemanded.Value));
     }
 
     [Fact]
