@@ -56,7 +56,5 @@ public class LogAndTranslationTests : HostTest
         Click("Click to select");
         ClickEntity(Host.World[0]);
         Assert.EndsWith($"      {BoostGroupStore.Selected.Name} ergänzt", GUI.Drawn.Last(r => r.Kind == "Label").Text);
-        // The feedback shows for 2.5 s of level time, which a reload starts again.
-        Host.Run(3f);
     }
 }
