@@ -53,9 +53,10 @@ namespace BoostPP
       }
       catch (Exception ex) { _ = ex; }
 
-      // The id tie-break parses the key after its prefix and falls back to 0 if that fails. Names
-      // sort as shown, renames included.
-      ApplySort(items, x => BoostRenameStore.GetDisplayName(int.TryParse(x.key.Substring(2), out int v) ? v : 0, x.name), x => x.pct, x => int.TryParse(x.key.Substring(2), out int v) ? v : 0, x => SettingsTypeRank(x.type));
+      // KeyId parses the key after its prefix and falls back to 0 if that fails. Names sort as
+      // shown, renames included.
+      static int KeyId(string key) => int.TryParse(key.Substring(2), out int v) ? v : 0;
+      ApplySort(items, x => BoostRenameStore.GetDisplayName(KeyId(x.key), x.name), x => x.pct, x => KeyId(x.key), x => SettingsTypeRank(x.type));
 
       for (int i = 0; i < items.Count; i++)
         AddSettingsRow(i, items[i].name, items[i].pct, items[i].key, items[i].type);

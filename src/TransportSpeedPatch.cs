@@ -21,6 +21,7 @@ public static class TransportSpeedPatch
     private const string Feature = "Boost++ transport speed boost";
     private static readonly BoostMultiplierStore s_store = new BoostMultiplierStore("transport_speeds.txt");
     private static MethodInfo? s_updateSpeed;
+    private static MethodInfo? s_updatePower;
 
     public static IReadOnlyDictionary<int, float> Multipliers => s_store.Values;
 
@@ -30,6 +31,7 @@ public static class TransportSpeedPatch
         // The postfix injects the field by name, so it is only installed when both exist.
         var field = BoostReflection.GetFieldOrWarn(typeof(Transport), "m_speedPerTick", InstanceNonPublic, Feature);
         var method = BoostReflection.GetMethodOrWarn(typeof(Transport), "updateSpeed", InstanceNonPublic, Feature);
+        s_updatePower = BoostReflection.GetMethodOrWarn(typeof(Transport), "updatePowerConsumption", InstanceNonPublic, Feature);
         if (field == null || method == null) return;
         try {
             harmony.Patch(method, postfix: new HarmonyMethod(typeof(TransportSpeedPatch), nameof(UpdateSpeedPostfix)));
@@ -86,7 +88,7 @@ public static class TransportSpeedPatch
     {
         try {
             s_updateSpeed?.Invoke(transport, null);
-            typeof(Transport).GetMethod("updatePowerConsumption", BindingFlags.Instance | BindingFlags.NonPublic)?.Invoke(transport, null);
+            s_updatePower?.Invoke(transport, null);
             if (BeltInventoryPatch.IsBelt(transport)) BeltInventoryPatch.RegisterTrajectory(transport);
         }
         catch (Exception) { }
