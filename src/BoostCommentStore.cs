@@ -41,8 +41,13 @@ namespace BoostPP
                     // that has no file yet; saves loaded afterwards do not get it.
                     if (File.Exists(oldGlobal) && !File.Exists(newFilePath))
                     {
-                        Directory.CreateDirectory(newDir);
-                        File.Move(oldGlobal, newFilePath);
+                        // A failed move leaves the shared file in place; this save is still switched to below.
+                        try
+                        {
+                            Directory.CreateDirectory(newDir);
+                            File.Move(oldGlobal, newFilePath);
+                        }
+                        catch (Exception) { }
                     }
                 }
                 s_configDir = newDir;
@@ -76,7 +81,7 @@ namespace BoostPP
                 Directory.CreateDirectory(s_configDir);
                 var lines = new List<string>();
                 foreach (var kv in s_comments)
-                    lines.Add($"{kv.Key}:{kv.Value.Replace("\n", " ")}");
+                    lines.Add($"{kv.Key}:{kv.Value.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ")}");
                 File.WriteAllLines(s_filePath, lines);
             }
             catch (Exception) { }

@@ -86,8 +86,13 @@ namespace BoostPP
                     // where it is.
                     if (File.Exists(legacy) && !File.Exists(target))
                     {
-                        Directory.CreateDirectory(dir);
-                        File.Move(legacy, target);
+                        // A failed move leaves the legacy file in place; this save is still switched to below.
+                        try
+                        {
+                            Directory.CreateDirectory(dir);
+                            File.Move(legacy, target);
+                        }
+                        catch (Exception) { }
                     }
                 }
 
@@ -162,9 +167,9 @@ namespace BoostPP
         {
             BoostGroup g = GetGroup(id);
             if (g == null) return;
-            // Tabs and newlines are swapped for spaces because the file is tab-separated and read
+            // Tabs and line breaks are swapped for spaces because the file is tab-separated and read
             // line by line. A blank name is ignored, but the file is still saved.
-            if (!string.IsNullOrWhiteSpace(name)) g.Name = name.Replace("\t", " ").Replace("\n", " ").Trim();
+            if (!string.IsNullOrWhiteSpace(name)) g.Name = name.Replace("\t", " ").Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ").Trim();
             SaveToFile();
         }
 
@@ -220,10 +225,10 @@ namespace BoostPP
             if (g.Members.Remove(entityId)) SaveToFile();
         }
 
-        private static void SaveToFile()
+        private static bool SaveToFile()
         {
             // No save is written until SetSaveName has given a path.
-            if (s_filePath == null) return;
+            if (s_filePath == null) return false;
             try
             {
                 Directory.CreateDirectory(s_configDir);
@@ -239,8 +244,9 @@ namespace BoostPP
                               string.Join(",", g.Members) + "\t" + g.Name);
                 }
                 File.WriteAllLines(s_filePath, lines);
+                return true;
             }
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
 
         private static void LoadFromFile()
@@ -347,7 +353,8 @@ namespace BoostPP
                     BoostGroup g = new BoostGroup(s_nextId++, "Old Migrated Boosted Items", s_groups.Count % 6);
                     foreach (int id in ungrouped) g.Members.Add(id);
                     s_groups.Add(g);
-                    SaveToFile();
+                    // Without a saved group the marker is not written, so the next load tries again.
+                    if (!SaveToFile()) return;
                 }
 
                 // Mark migration done so it never inserts into groups again on next load

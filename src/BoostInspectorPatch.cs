@@ -394,10 +394,10 @@ namespace BoostPP
                 UpdateFromScreenMouse(bar, state, maxPct);
 
                 // A poll every 3ms tracks the drag, because mouse-up may happen outside the bar
-                // where no UI event arrives. The drag polling stops taking effect when IsDragging
-                // becomes false on release.
+                // where no UI event arrives. The poll is removed once IsDragging becomes false on
+                // release.
                 bar.Schedule.Execute(() => CheckMouseHeld(bar, state, inspector, target, maxPct))
-                    .Every(3);
+                    .Every(3).Until(() => !state.IsDragging);
             });
 
             pctLabel.RootElement.RegisterCallback<ClickEvent>(evt =>

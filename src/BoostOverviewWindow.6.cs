@@ -92,6 +92,7 @@ namespace BoostPP
                     else if (TryResolveThroughput(new EntityId(entityId), out IEntity tpMember, out string tpName))
                     {
                         name = tpName;
+                        eType = tpMember is Sorter ? "Sorter" : tpMember is Lift ? "Lift" : "Connector";
                         pct = Mathf.RoundToInt(ThroughputBoostPatch.GetMultiplier(tpMember.Id) * 100f);
                         isLive = true;
                         isThroughputMember = true;

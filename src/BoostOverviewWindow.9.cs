@@ -290,7 +290,8 @@ namespace BoostPP {
                 if (!File.Exists(src)) return "No config.json found.";
                 File.Copy(src, dst, overwrite: true);
                 return ModTranslation.GetFmt("Backed up to {0}", "settings-backup.json");
-            } catch (Exception) {
+            } catch (Exception ex) {
+                Debug.LogException(ex);
                 return "Backup failed — see Player.log.";
             }
         }
@@ -327,7 +328,7 @@ namespace BoostPP {
                 // that failure is caught separately.
                 return "Restored. Save game → Main menu → Load save to apply.";
             } catch (Exception ex) {
-                if (BoostPPMod.DebugMode) Debug.LogException(ex);
+                Debug.LogException(ex);
                 return "Restore failed — see Player.log.";
             }
         }

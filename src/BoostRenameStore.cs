@@ -43,8 +43,12 @@ public static class BoostRenameStore
                 // A file in the shared base folder moves into the first save folder that lacks
                 // one. An existing per-save file is never replaced.
                 if (File.Exists(oldFile) && !File.Exists(newFile)) {
-                    Directory.CreateDirectory(saveDir);
-                    File.Move(oldFile, newFile);
+                    // A failed move leaves the shared file in place; this save is still switched to below.
+                    try {
+                        Directory.CreateDirectory(saveDir);
+                        File.Move(oldFile, newFile);
+                    }
+                    catch (Exception) {}
                 }
             }
             s_configDir = saveDir;
@@ -90,7 +94,7 @@ public static class BoostRenameStore
             var lines = new List<string>(s_names.Count);
             foreach (var kv in s_names)
                 lines.Add(string.Format(
-                    CultureInfo.InvariantCulture, "{0}:{1}", kv.Key, kv.Value.Replace("\n", " ")));
+                    CultureInfo.InvariantCulture, "{0}:{1}", kv.Key, kv.Value.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ")));
             File.WriteAllLines(s_filePath, lines);
         }
         catch (Exception) {}

@@ -62,8 +62,11 @@ public static class BoostManager {
                 // never overwritten; the base file is moved, so only the first named save receives
                 // it.
                 if (File.Exists(oldFile) && !File.Exists(newFile)) {
-                    Directory.CreateDirectory(newDir);
-                    File.Move(oldFile, newFile);
+                    // A failed move leaves the base file in place; this save is still switched to below.
+                    try {
+                        Directory.CreateDirectory(newDir);
+                        File.Move(oldFile, newFile);
+                    } catch (Exception) { }
                 }
             }
             ConfigDir = newDir;

@@ -137,8 +137,12 @@ internal sealed class BoostMultiplierStore
                 string oldFile = Path.Combine(BoostManager.BaseConfigDir, m_fileName);
                 string newFile = Path.Combine(saveDir, m_fileName);
                 if (File.Exists(oldFile) && !File.Exists(newFile)) {
-                    Directory.CreateDirectory(saveDir);
-                    File.Move(oldFile, newFile);
+                    // A failed move leaves the base file in place; this save is still switched to below.
+                    try {
+                        Directory.CreateDirectory(saveDir);
+                        File.Move(oldFile, newFile);
+                    }
+                    catch (Exception) { }
                 }
             }
             m_filePath = Path.Combine(saveDir, m_fileName);

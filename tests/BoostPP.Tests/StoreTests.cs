@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using Mafi;
 using Mafi.Core;
+using Mafi.Core.Factory.Machines;
 using Mafi.Core.Factory.Transports;
 using Xunit;
 
@@ -63,6 +65,37 @@ public class StoreTests : HostTest
             BoostRenameStore.GetRawRename(1), BoostGroupStore.Groups.Count));
         Assert.Equal("legacy note", BoostCommentStore.GetComment(1));
         Assert.Empty(Directory.GetFiles(baseDir));
+    }
+
+    [Fact]
+    public void ALegacyMoveThatFailsStillSwitchesEveryStoreToTheNewSave()
+    {
+        string dir = TestSupport.SaveDir(SaveName), baseDir = Path.GetDirectoryName(dir)!;
+        string[] files = { "boosts.txt", "transport_speeds.txt", "throughput_boosts.txt", "boost_renames.txt", "boost_groups.txt", "boost_comments.txt" };
+        string[][] own = { new[] { "1=150" }, new[] { "7=2" }, new[] { "9=1.5" }, new[] { "1:Mine" }, new[] { "1\t0\t0\t1\tMine" }, new[] { "1:mine" } };
+        for (int i = 0; i < files.Length; i++) { Write(dir, files[i], own[i]); Write(baseDir, files[i], "1:legacy"); }
+        Reload();
+        // A file where the next save's folder would go makes creating that folder, and so each move, fail.
+        string blocker = Path.Combine(baseDir, "Other " + SaveName);
+        File.WriteAllText(blocker, "");
+        try
+        {
+            Reload("Other " + SaveName);
+            Assert.Equal((100, 1f, 1f, "", 0, ""), (BoostManager.GetBoostPercent(new EntityId(1)), Speed(7), Throughput(9),
+                BoostRenameStore.GetRawRename(1), BoostGroupStore.Groups.Count, BoostCommentStore.GetComment(1)));
+            BoostManager.TrySetBoostRate(One<Machine>(), 200.Percent(), out _);
+            TransportSpeedPatch.SetMultiplier(One<Transport>(), 3f);
+            BoostRenameStore.SetName(1, "Other");
+            BoostGroupStore.CreateGroup();
+            BoostCommentStore.SetComment(1, "other");
+            for (int i = 0; i < files.Length; i++) Assert.Equal(own[i], File.ReadAllLines(Path.Combine(dir, files[i])));
+        }
+        finally
+        {
+            // The other tests expect an empty base folder.
+            File.Delete(blocker);
+            foreach (string f in files) File.Delete(Path.Combine(baseDir, f));
+        }
     }
 
     [Fact]

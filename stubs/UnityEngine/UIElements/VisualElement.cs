@@ -207,6 +207,7 @@ namespace UnityEngine.UIElements
     public interface IVisualElementScheduledItem
     {
         IVisualElementScheduledItem Every(long intervalMs);
+        IVisualElementScheduledItem Until(Func<bool> stopCondition);
     }
 
     /// <summary>A scheduled action; it runs by the clock (Time.time in ms) while its element is on a panel.</summary>
@@ -217,16 +218,19 @@ namespace UnityEngine.UIElements
         private readonly VisualElement m_element;
         private readonly Action m_action;
         private long m_next = Now, m_interval;
+        private Func<bool> m_until;
 
         public ScheduledItem(VisualElement element, Action action) { m_element = element; m_action = action; s_items.Add(this); }
         public IVisualElementScheduledItem Every(long intervalMs) { m_interval = intervalMs; return this; }
+        public IVisualElementScheduledItem Until(Func<bool> stopCondition) { m_until = stopCondition; return this; }
 
-        /// <summary>Runs the due items once; a one-shot item ends after running, a repeating one is due again after its interval.</summary>
+        /// <summary>Runs the due items once; a one-shot item ends after running, a repeating one is due again after its interval until its stop condition holds.</summary>
         internal static void Run()
         {
             long now = Now;
             foreach (var item in s_items.ToArray())
             {
+                if (item.m_until != null && item.m_until()) { s_items.Remove(item); continue; }
                 if (item.m_element.panel == null || now < item.m_next) continue;
                 if (item.m_interval > 0) item.m_next = now + item.m_interval; else s_items.Remove(item);
                 try { item.m_action(); } catch (Exception e) { Debug.LogException(e); }
